@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using EvraTo_AtomStore;
-using futuriti_optima_connect.Extensions;
 
 namespace QuataRel.Services
 {
@@ -362,7 +361,7 @@ namespace QuataRel.Services
                 }
                 else
                 {
-                    return lastArticlePackageCout;
+                    return lastArticleQuantityPackageCout;
                 }
             }
             catch (Exception e)
@@ -429,7 +428,7 @@ namespace QuataRel.Services
                 }
                 else
                 {
-                    return lastArticlePackageCout;
+                    return lastArticleQuantityPackageCout;
                 }
             }
             catch (Exception e)
@@ -496,7 +495,7 @@ namespace QuataRel.Services
                 }
                 else
                 {
-                    return lastArticlePackageCout;
+                    return lastArticleQuantityPackageCout;
                 }
             }
             catch (Exception e)
@@ -555,7 +554,7 @@ namespace QuataRel.Services
                 }
                 else
                 {
-                    return lastArticlePackageCout;
+                    return lastArticleQuantityPackageCout;
                 }
             }
             catch (Exception e)

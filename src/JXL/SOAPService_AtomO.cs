@@ -1,8 +1,6 @@
 using EvraTo_AtomStore.Custom_Objects;
 using QuataRel.Services;
-using Futuriti_Optima_Connect;
 using Logger.WCFRequestListner.Attributes;
-using Logger.WCFRequestListner.EventArgs;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

@@ -1,4 +1,3 @@
-using Logger.WCFRequestListner.Services;
 using EvraTo_AtomStore.Custom_Objects;
 using System;
 using System.Collections.Generic;
@@ -15,7 +14,6 @@ using System.Management;
 using System.Data;
 using System.Text;
 using EvraTo_AtomStore;
-using object_databinding;
 using Logger.WCFRequestListner.Attributes;
 using TalderixOptimaConnect;
 using Newtonsoft.Json;

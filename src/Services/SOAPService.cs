@@ -1,5 +1,4 @@
 using EvraTo_AtomStore;
-using Logger.Helpers;
 using Logger.WCFRequestListner.Attributes;
 using System;
 using System.Diagnostics;
@@ -540,7 +539,7 @@ namespace QuataRel.Services
                 if (!documentId.HasValue)
                     return null;
 
-                return GetDocumentHeader(user, password, documentId, null);
+                return GetDocumentHeader(user, password, documentId, null, null);
             }
             catch (FaultException ex)
             {

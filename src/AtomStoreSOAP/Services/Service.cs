@@ -3,15 +3,6 @@ using Logger.WCFRequestListner.Attributes;
 using EvraTo_AtomStore;
 using EvraTo_AtomStore.Custom_Objects;
 using FuturitiOptimaConnect;
-using FuturitiOptimaConnect.Classes.DataBase;
-using FuturitiOptimaConnect.Enums;
-using FuturitiOptimaConnect.Gt;
-using FuturitiOptimaConnect.M_Plus;
-using FuturitiOptimaConnect.Main;
-using FuturitiOptimaConnect.NET_framework;
-using FuturitiOptimaConnect.Optima;
-using FuturitiOptimaConnect.Util;
-using FuturitiOptimaConnect.WF;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -449,7 +440,7 @@ namespace QuataRel.Services
                     return null;
                 }
 
-                string outputXML = SaveRecivedXmlFile(message);
+                string outputXML = SaveRecivedXmlFile(message, null);
                 try
                 {
                     startWelbelioXlAtomStoreXmlLoader();

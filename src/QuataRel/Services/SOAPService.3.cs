@@ -1,6 +1,5 @@
 using QuataRel;
 using WelbelioWorkflow;
-using Logger.WCFRequestListner.SimpleLogger;
 using System;
 using System.Collections.Generic;
 using System.Data;
