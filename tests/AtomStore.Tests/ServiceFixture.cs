@@ -1,0 +1,107 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.Xml;
+using MySqlConnector;
+using QuataRel;
+using QuataRel.Services;
+using Xunit;
+
+namespace AtomStore.Tests
+{
+    /// <summary>
+    /// Hosts SOAPService as Program.cs does, on a free 127.0.0.1 port, and calls it through ChannelFactory&lt;ISOAPService&gt;.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        public const string User = "atomstore", Password = "atomstore";
+        public static readonly string Root = FindRoot();
+        readonly ServiceHost host;
+        readonly ChannelFactory<ISOAPService> factory;
+        public ISOAPService Client { get; }
+
+        public ServiceFixture()
+        {
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            EvraTo_AtomStore.Settings.loadSettings();
+            foreach (var folder in new[] { SettingsMain.Default.RecivedFolder, SettingsMain.Default.RecivedBadFolder, SettingsMain.Default.RecivedLoadedFolder,
+                SettingsMain.Default.ArticlePackageTempFolder, SettingsMain.Default.CustomerPackageTempFolder, SettingsMain.Default.photoFilePath,
+                SettingsMain.Default.invoiceXmlPath, EvraTo_AtomStore.Settings.PrintPDFTempFolder })
+                Directory.CreateDirectory(folder);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var address = new Uri($"http://127.0.0.1:{port}/EvraToAtomStore/");
+            host = new ServiceHost(typeof(SOAPService), address);
+            host.AddServiceEndpoint(typeof(ISOAPService), Binding(), "SOAPService");
+            host.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true });
+            host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
+            host.Open();
+            factory = new ChannelFactory<ISOAPService>(Binding(), new EndpointAddress(new Uri(address, "SOAPService")));
+            Client = factory.CreateChannel();
+        }
+
+        static BasicHttpBinding Binding()
+        {
+            var binding = new BasicHttpBinding { MaxBufferPoolSize = 500 * 1024000, MaxBufferSize = 500 * 1024000, MaxReceivedMessageSize = 500 * 1024000, SendTimeout = TimeSpan.FromMinutes(5) };
+            binding.ReaderQuotas = new XmlDictionaryReaderQuotas { MaxStringContentLength = int.MaxValue, MaxArrayLength = int.MaxValue, MaxBytesPerRead = int.MaxValue, MaxDepth = int.MaxValue, MaxNameTableCharCount = int.MaxValue };
+            return binding;
+        }
+
+        static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "db.sh")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        /// <summary>
+        /// Runs SQL against the stand-in company database.
+        /// </summary>
+        public static void Sql(string sql, params object[] args)
+        {
+            var s = SettingsMain.Default;
+            using (var connection = new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={s.SQLDatabase};AllowUserVariables=true"))
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                for (int i = 0; i < args.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, args[i]);
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Starts AtomStore.exe the way the README's start command does, with the given arguments and stdin held open.
+        /// </summary>
+        public static Process StartProgram(params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "AtomStore.exe " + string.Join(" ", args))
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        public void Dispose()
+        {
+            factory.Abort();
+            host.Abort();
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
+}
