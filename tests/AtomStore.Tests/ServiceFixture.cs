@@ -26,6 +26,9 @@ namespace AtomStore.Tests
 
         public ServiceFixture()
         {
+            foreach (var database in new[] { SettingsMain.Default.SQLDatabase, SettingsMain.Default.SQLDatabaseConfiguration })
+                foreach (var table in Rows(database, "SELECT table_name FROM information_schema.tables WHERE table_schema = DATABASE()"))
+                    Sql(database, "TRUNCATE TABLE " + table[0]);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
             EvraTo_AtomStore.Settings.loadSettings();
             foreach (var folder in new[] { SettingsMain.Default.RecivedFolder, SettingsMain.Default.RecivedBadFolder, SettingsMain.Default.RecivedLoadedFolder,
@@ -65,17 +68,54 @@ namespace AtomStore.Tests
         /// <summary>
         /// Runs SQL against the stand-in company database.
         /// </summary>
-        public static void Sql(string sql, params object[] args)
+        public static int Sql(string sql, params object[] args) => Sql(SettingsMain.Default.SQLDatabase, sql, args);
+
+        /// <summary>
+        /// Runs SQL against a stand-in database; returns the id of an inserted row.
+        /// </summary>
+        public static int Sql(string database, string sql, params object[] args)
         {
             var s = SettingsMain.Default;
-            using (var connection = new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={s.SQLDatabase};AllowUserVariables=true"))
+            using (var connection = new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={database};AutoEnlist=false"))
             using (var command = new MySqlCommand(sql, connection))
             {
                 for (int i = 0; i < args.Length; i++)
                     command.Parameters.AddWithValue("@p" + i, args[i]);
                 connection.Open();
                 command.ExecuteNonQuery();
+                return (int)command.LastInsertedId;
             }
+        }
+
+        public static System.Collections.Generic.List<object[]> Rows(string database, string sql)
+        {
+            var s = SettingsMain.Default;
+            var rows = new System.Collections.Generic.List<object[]>();
+            using (var connection = new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={database};AutoEnlist=false"))
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                connection.Open();
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                    {
+                        var row = new object[reader.FieldCount];
+                        reader.GetValues(row);
+                        rows.Add(row);
+                    }
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// A document (TraNag) imported from the given file, as the import worker leaves it in Optima.
+        /// </summary>
+        public static int Document(int type, int bufor = 1, string file = null, string guid = null, int? customerId = null)
+        {
+            int id = Sql("INSERT INTO TraNag (TrN_TypDokumentu, TrN_Bufor, TrN_NumerPelny, TrN_GUID, TrN_PodID, TrN_DataDok) VALUES (@p0, @p1, CONCAT('DOK/', @p0, '/', RAND()), @p2, @p3, CURDATE())",
+                type, bufor, guid, customerId);
+            if (file != null)
+                Sql("INSERT INTO DokAtrybuty (DAt_TrNID, DAt_Kod, DAt_WartoscTxt) VALUES (@p0, 'ATOM_PLIK', @p1)", id, file);
+            return id;
         }
 
         /// <summary>
