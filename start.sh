@@ -6,6 +6,7 @@ set -eu
 cd "$(dirname "$0")"
 command -v mono >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete; }
 bash stubs/db.sh
+bash stubs/printer.sh
 dotnet build stubs/XmlLoader/XmlLoader.csproj -o out -v quiet -nologo
 for name in RecivedFolder RecivedBadFolder RecivedLoadedFolder ArticlePackageTempFolder CustomerPackageTempFolder photoFilePath invoiceXmlPath; do
   mkdir -p "$(grep -A1 "name=\"$name\"" src/App.config | sed -n 's:.*<value>\(.*\)</value>.*:\1:p')"

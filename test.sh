@@ -8,5 +8,6 @@ command -v mono >/dev/null || missing="$missing mono-complete"
 command -v mariadbd >/dev/null || missing="$missing mariadb-server"
 if [ -n "$missing" ]; then apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing; fi
 bash stubs/db.sh
+bash stubs/printer.sh
 export MONO_IOMAP=all
 dotnet test tests/AtomStore.Tests
