@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
@@ -23,12 +24,13 @@ namespace AtomStore.Tests
         readonly ServiceHost host;
         readonly ChannelFactory<ISOAPService> factory;
         public ISOAPService Client { get; }
+        public Uri Address { get; }
 
         public ServiceFixture()
         {
             foreach (var database in new[] { SettingsMain.Default.SQLDatabase, SettingsMain.Default.SQLDatabaseConfiguration })
                 foreach (var table in Rows(database, "SELECT table_name FROM information_schema.tables WHERE table_schema = DATABASE()"))
-                    Sql(database, "TRUNCATE TABLE " + table[0]);
+                    SqlOn(database, "TRUNCATE TABLE " + table[0]);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
             EvraTo_AtomStore.Settings.loadSettings();
             foreach (var folder in new[] { SettingsMain.Default.RecivedFolder, SettingsMain.Default.RecivedBadFolder, SettingsMain.Default.RecivedLoadedFolder,
@@ -46,8 +48,24 @@ namespace AtomStore.Tests
             host.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true });
             host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
             host.Open();
-            factory = new ChannelFactory<ISOAPService>(Binding(), new EndpointAddress(new Uri(address, "SOAPService")));
+            Address = new Uri(address, "SOAPService");
+            factory = new ChannelFactory<ISOAPService>(Binding(), new EndpointAddress(Address));
             Client = factory.CreateChannel();
+        }
+
+        /// <summary>
+        /// Calls an operation with a plain SOAP request and returns the response element (Mono's client drops ref parameters' answers).
+        /// </summary>
+        public System.Xml.Linq.XElement Soap(string operation, string parameters)
+        {
+            using (var web = new WebClient())
+            {
+                web.Headers["Content-Type"] = "text/xml; charset=utf-8";
+                web.Headers["SOAPAction"] = $"\"http://EvraToAtomStore.Server.Services/ISOAPService/{operation}\"";
+                string response = web.UploadString(Address, "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" +
+                    $"<{operation} xmlns=\"http://EvraToAtomStore.Server.Services\"><user>{User}</user><password>{Password}</password>{parameters}</{operation}></s:Body></s:Envelope>");
+                return System.Xml.Linq.XDocument.Parse(response).Root.Elements().First().Elements().First();
+            }
         }
 
         static BasicHttpBinding Binding()
@@ -68,12 +86,12 @@ namespace AtomStore.Tests
         /// <summary>
         /// Runs SQL against the stand-in company database.
         /// </summary>
-        public static int Sql(string sql, params object[] args) => Sql(SettingsMain.Default.SQLDatabase, sql, args);
+        public static int Sql(string sql, params object[] args) => SqlOn(SettingsMain.Default.SQLDatabase, sql, args);
 
         /// <summary>
         /// Runs SQL against a stand-in database; returns the id of an inserted row.
         /// </summary>
-        public static int Sql(string database, string sql, params object[] args)
+        public static int SqlOn(string database, string sql, params object[] args)
         {
             var s = SettingsMain.Default;
             using (var connection = new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={database};AutoEnlist=false"))

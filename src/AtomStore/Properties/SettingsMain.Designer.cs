@@ -320,7 +320,7 @@ namespace QuataRel {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" />")]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">\r\n  <string>1;Detaliczna</string>\r\n  <string>2;Hurtowa</string>\r\n</ArrayOfString>")]
         public global::System.Collections.Specialized.StringCollection ArticlePriceListDic {
             get {
                 return ((global::System.Collections.Specialized.StringCollection)(this["ArticlePriceListDic"]));
