@@ -34,13 +34,13 @@ namespace EvraTo_AtomStoreXmlLoader
                 try
                 {
                     Handle(name, File.ReadAllText(work));
-                    File.Move(work, Path.Combine(Loaded, name));
+                    MoveReplacing(work, Path.Combine(Loaded, name));
                     loaded++;
                 }
                 catch (Exception ex)
                 {
                     EvraTo_AtomStoreService.getReturnXML_XDocument(false, ex.Message, -1).Save(Path.Combine(Bad, Path.GetFileNameWithoutExtension(name) + "_errMsg.xml"));
-                    File.Move(work, Path.Combine(Bad, name));
+                    MoveReplacing(work, Path.Combine(Bad, name));
                     rejected++;
                 }
             }
@@ -85,6 +85,15 @@ namespace EvraTo_AtomStoreXmlLoader
         /// Kolejny numer dokumentu: liczba wczytanych już plików o tym przedrostku, z bieżącym
         /// </summary>
         static int Number(string prefix) => Directory.GetFiles(Loaded, prefix + "*").Count(f => !Path.GetFileName(f).StartsWith("response_")) + 1;
+
+        /// <summary>
+        /// Przenosi plik, zastępując wcześniejszy o tej samej nazwie (np. kolejne pdfRequest_&lt;id&gt;.xml tego samego dokumentu)
+        /// </summary>
+        static void MoveReplacing(string source, string target)
+        {
+            File.Delete(target);
+            File.Move(source, target);
+        }
 
         static void Save(string path, XElement root) => new XDocument(new XDeclaration("1.0", "utf-8", null), root).Save(path);
 

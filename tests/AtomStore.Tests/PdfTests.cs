@@ -50,6 +50,8 @@ namespace AtomStore.Tests
             AssertPdfOf(invoice, client.GetDocumentPDF(User, Password, null, invoiceFile, ADocumentTypes.Faktura_sprzedaży));
             AssertPdfOf(release, client.GetExternalReleasePDF(User, Password, null, releaseFile));
             AssertPdfOf(invoice, client.GetSalesInvoicePDF(User, Password, order, null, null));
+            AssertPdfOf(invoice, client.GetSalesInvoicePDF(User, Password, invoice, null, null));
+            Assert.False(File.Exists(Path.Combine(QuataRel.SettingsMain.Default.RecivedBadFolder, $"pdfRequest_{invoice}_errMsg.xml")), "a repeated request was rejected");
             AssertPdfOf(receipt, client.GetSalesInvoicePDF(User, Password, receipt, 1, true));
             Assert.ThrowsAny<FaultException>(() => client.GetDocumentPDF(User, Password, 999999, null, null));
             Assert.Contains("nie znaleziono FS / PA", Assert.ThrowsAny<FaultException>(() => client.GetSalesInvoicePDF(User, Password, release, null, null)).Message);

@@ -36,7 +36,11 @@ namespace AtomStore.Tests
             foreach (var folder in new[] { SettingsMain.Default.RecivedFolder, SettingsMain.Default.RecivedBadFolder, SettingsMain.Default.RecivedLoadedFolder,
                 SettingsMain.Default.ArticlePackageTempFolder, SettingsMain.Default.CustomerPackageTempFolder, SettingsMain.Default.photoFilePath,
                 SettingsMain.Default.invoiceXmlPath, EvraTo_AtomStore.Settings.PrintPDFTempFolder })
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
                 Directory.CreateDirectory(folder);
+            }
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
