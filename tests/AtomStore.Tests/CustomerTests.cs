@@ -30,8 +30,6 @@ namespace AtomStore.Tests
 
         static IEnumerable<string> Codes(string xml) => XDocument.Parse(xml).Root.Elements("Customer").Select(c => c.Element("CustomerCode").Value);
 
-        static string Code(string xml) => XDocument.Parse(xml).Root.Element("code").Value;
-
         [Fact]
         public void J22_CustomerIsFoundByIdCodeVatNumberOrEmail()
         {

@@ -28,8 +28,6 @@ namespace AtomStore.Tests
 
         static string[] Ids(string xml) => XDocument.Parse(xml).Root.Elements("Document").Select(d => d.Element("DocumentId").Value).ToArray();
 
-        static string Message(string xml) => XDocument.Parse(xml).Root.Element("message").Value;
-
         [Fact]
         public void J25_DocumentListsByKind()
         {

@@ -21,10 +21,6 @@ namespace AtomStore.Tests
 
         static void Relate(int from, int to) => Sql("INSERT INTO TraNagRelacje (TrR_TrNId, TrR_RelTrNId) VALUES (@p0, @p1)", from, to);
 
-        static string Message(string xml) => XDocument.Parse(xml).Root.Element("message").Value;
-
-        static string Code(string xml) => XDocument.Parse(xml).Root.Element("code").Value;
-
         [Fact]
         public void J10_StatusComesFromTheDatabaseThenFromTheFolders()
         {

@@ -88,6 +88,22 @@ namespace AtomStore.Tests
         }
 
         /// <summary>
+        /// A connection to a stand-in database, outside the test thread's ambient transaction so that inserts are committed.
+        /// </summary>
+        static MySqlConnection Connection(string database)
+        {
+            var s = SettingsMain.Default;
+            return new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={database};AutoEnlist=false");
+        }
+
+        /// <summary>
+        /// The message and the code of an answer in the getReturnXML form.
+        /// </summary>
+        public static string Message(string xml) => System.Xml.Linq.XDocument.Parse(xml).Root.Element("message").Value;
+
+        public static string Code(string xml) => System.Xml.Linq.XDocument.Parse(xml).Root.Element("code").Value;
+
+        /// <summary>
         /// Runs SQL against the stand-in company database.
         /// </summary>
         public static int Sql(string sql, params object[] args) => SqlOn(SettingsMain.Default.SQLDatabase, sql, args);
@@ -97,8 +113,7 @@ namespace AtomStore.Tests
         /// </summary>
         public static int SqlOn(string database, string sql, params object[] args)
         {
-            var s = SettingsMain.Default;
-            using (var connection = new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={database};AutoEnlist=false"))
+            using (var connection = Connection(database))
             using (var command = new MySqlCommand(sql, connection))
             {
                 for (int i = 0; i < args.Length; i++)
@@ -111,9 +126,8 @@ namespace AtomStore.Tests
 
         public static System.Collections.Generic.List<object[]> Rows(string database, string sql)
         {
-            var s = SettingsMain.Default;
             var rows = new System.Collections.Generic.List<object[]>();
-            using (var connection = new MySqlConnection($"Server={s.SQLServerName};UID={s.SQLUserID};PWD={s.SQLPassword};Database={database};AutoEnlist=false"))
+            using (var connection = Connection(database))
             using (var command = new MySqlCommand(sql, connection))
             {
                 connection.Open();
