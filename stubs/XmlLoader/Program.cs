@@ -65,7 +65,9 @@ namespace EvraTo_AtomStoreXmlLoader
             else
             {
                 XElement root = XDocument.Parse(content).Root;
-                if (name.StartsWith("kb_"))
+                if (name.StartsWith("kb_") && root.HasElements && !decimal.TryParse((string)root.Element("Amount"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out _))
+                    throw new Exception("Nieprawidłowa kwota dokumentu KB");
+                else if (name.StartsWith("kb_"))
                     Save(Path.Combine(Loaded, $"response_{baseName}.xml"), new XElement("Documents",
                         new XElement("KbNo", root.HasElements ? $"KB/{Number("kb_")}/{DateTime.Now.Year}" : ""),
                         new XElement("Error", root.HasElements ? "" : "Pusty dokument KB")));
