@@ -177,9 +177,9 @@ namespace EvraTo_AtomStore
             return GetDocumentAttributeList(documentId).AsEnumerable().GroupBy(r => r.Field<string>("Code")).ToDictionary(g => g.Key, g => g.Last().Field<string>("Value"));
         }
 
-        public Dictionary<string, string> GetDocumentItemsAtr(int documentId)
+        public Dictionary<string, string> GetDocumentItemsAtr(int itemId)
         {
-            return Query("SELECT TrA_Kod, TrA_Wartosc FROM TrEAtrybuty JOIN TraElem ON TrE_TrEID = TrA_TrEId WHERE TrE_TrNId = @p0 ORDER BY TrA_TrAId", documentId)
+            return Query("SELECT TrA_Kod, TrA_Wartosc FROM TrEAtrybuty WHERE TrA_TrEId = @p0 ORDER BY TrA_TrAId", itemId)
                 .AsEnumerable().GroupBy(r => r.Field<string>("TrA_Kod")).ToDictionary(g => g.Key, g => g.Last().Field<string>("TrA_Wartosc"));
         }
 
@@ -190,7 +190,7 @@ namespace EvraTo_AtomStore
 
         public DataTable GetDocumentItems(int documentId)
         {
-            return Query(@"SELECT TrE_TrNId, TrE_TwrKod, TrE_IloscJM, TrE_Jm, TrN_TypNB, TrE_WartoscNettoWal, TrE_WartoscBruttoWal, TrE_Stawka
+            return Query(@"SELECT TrE_TrEID, TrE_TrNId, TrE_TwrKod, TrE_IloscJM, TrE_Jm, TrN_TypNB, TrE_WartoscNettoWal, TrE_WartoscBruttoWal, TrE_Stawka
                 FROM TraElem JOIN TraNag ON TrN_TrNID = TrE_TrNId WHERE TrE_TrNId = @p0 ORDER BY TrE_Lp, TrE_TrEID", documentId);
         }
 

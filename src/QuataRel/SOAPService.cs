@@ -131,7 +131,7 @@ namespace QuataRel.Services
                     return response;
                 }
 
-                Process process = new Process();
+                using Process process = new Process();
                 process.StartInfo = new ProcessStartInfo
                 {
                     FileName = "C:\\!Talderix_Programy\\Talderix Webservice Optima\\TalderixInstanceManager.exe",
@@ -180,7 +180,8 @@ namespace QuataRel.Services
                     {
                         ManagementObject obj = col.OfType<ManagementObject>().FirstOrDefault();
 
-                        Process process = new Process();
+                        if (File.Exists(logFilePath)) { File.Delete(logFilePath); }
+                        using Process process = new Process();
                         process.StartInfo = new ProcessStartInfo
                         {
                             FileName = "msiexec.exe",
@@ -188,7 +189,12 @@ namespace QuataRel.Services
                         };
                         process.Start();
                         Thread.Sleep(1000);
-                        process.WaitForExit(60000);
+                        if (!process.WaitForExit(60000))
+                        {
+                            response.Message = $"Process deinstalatora nie zakończył działania po długim czasie.";
+                            response.MessageId = -3;
+                            return response;
+                        }
                     }
                     else
                     {
@@ -260,12 +266,13 @@ namespace QuataRel.Services
 
                 // kasuję wszelkie paczki
                 if (File.Exists(@"C:\!Talderix_Programy\InstallPackages\InstallMsiFile.msi")) { File.Delete(@"C:\!Talderix_Programy\InstallPackages\InstallMsiFile.msi"); }
+                if (File.Exists(logFilePath)) { File.Delete(logFilePath); }
                 // zapisuję plik
 
                 saveFile(@"C:\!Talderix_Programy\InstallPackages\InstallMsiFile.msi", fileContent);
 
                 // instaluję
-                Process processInstall = new Process();
+                using Process processInstall = new Process();
 
                 processInstall.StartInfo = new ProcessStartInfo
                 {
@@ -288,7 +295,7 @@ namespace QuataRel.Services
                 // update w przypadku kiedy wersja zainstalowana już istnieje
                 if (IsUpdate)
                 {
-                    Process processUpdate = new Process();
+                    using Process processUpdate = new Process();
 
                     processUpdate.StartInfo = new ProcessStartInfo
                     {
@@ -433,7 +440,7 @@ namespace QuataRel.Services
                             {
                                 throw new Exception("Timeout");
                             }
-                        } while (PromotionListGenerator.IsAlive || !File.Exists(sb.ToString()));
+                        } while (PromotionListGenerator.IsAlive && !File.Exists(sb.ToString()));
 
                         if (!File.Exists(sb.ToString()))
                         {

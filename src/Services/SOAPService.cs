@@ -52,7 +52,7 @@ namespace QuataRel.Services
                     )
                 );
                 byte[] message = Encoding.UTF8.GetBytes(xDoc.ToString());
-                SaveRecivedXmlFile(message, "setSalesOrderPayment");
+                string fileName = SaveRecivedXmlFile(message, "setSalesOrderPayment");
                 try
                 {
                     this.startWelbelioXlAtomStoreXmlLoader();
@@ -62,6 +62,7 @@ namespace QuataRel.Services
                     sayException(user, "startEvraTo!AtomStoreXmlLoader", exLoader);
                 }
                 returnPath = string.Format("{0}\\response_{1}.xml", Settings.recivedLoadedFolder, documentId);
+                string pathBad = string.Format("{0}\\{1}_errMsg.xml", Settings.recivedBadFolder, System.IO.Path.GetFileNameWithoutExtension(fileName));
                 Stopwatch watch = new Stopwatch();
                 watch.Start();
                 do
@@ -77,8 +78,12 @@ namespace QuataRel.Services
                         }
                         return EvraTo_AtomStoreService.getReturnXML_XDocument(true, string.Format("{0}", KpNo), 1).ToString();
                     }
-                } while (watch.Elapsed.TotalSeconds < Settings.GetSalesInvoicePDFTimeOut);
+                } while (!File.Exists(pathBad) && watch.Elapsed.TotalSeconds < Settings.GetSalesInvoicePDFTimeOut);
 
+                if (File.Exists(pathBad))
+                {
+                    return EvraTo_AtomStoreService.getReturnXML_XDocument(false, XDocument.Load(pathBad).Element("return").Element("message").Value, -1).ToString();
+                }
                 if (!File.Exists(returnPath))
                 {
                     SOAPService.sayException(user, "SetSalesOrderPayment", string.Format("Nie znaleziono pliku z odpowiedzią: '{0}'", returnPath));

@@ -117,7 +117,7 @@ namespace AtomStore.Tests
             int discount = Sql("INSERT INTO PrmKarty (PRM_Typ) VALUES ('quantity_discount')"), groupDiscount = Sql("INSERT INTO PrmKarty (PRM_Typ) VALUES ('quantity_discount')");
             int amount = Sql("INSERT INTO PrmKarty (PRM_Typ) VALUES ('amount_gratis')"), products = Sql("INSERT INTO PrmKarty (PRM_Typ) VALUES ('products_gratis')");
             Sql(@"INSERT INTO PrmElem (PrE_PrmId, PrE_TwrKod, PrE_TwGKod, PrE_Rabat, PrE_Od, PrE_Krotnosc, PrE_Ilosc) VALUES
-                (@p0, 'KAWA', NULL, 5, 10, NULL, NULL), (@p0, 'KAWA', NULL, 10, 20, NULL, NULL), (@p1, NULL, 'OWOCE', 3, 1, NULL, NULL),
+                (@p0, 'KAWA', NULL, 5, 10, NULL, NULL), (@p0, 'KAWA', NULL, 10, 20, NULL, NULL), (@p1, NULL, 'OWOCE', 3, 1, NULL, NULL), (@p1, NULL, 'OWOCE', 6, 5, NULL, NULL),
                 (@p2, 'KUBEK', NULL, NULL, 100, 1, 2), (@p3, 'EKSPRES', NULL, NULL, 1, 1, 1)", discount, groupDiscount, amount, products);
             Sql("INSERT INTO PrmZestawy (PrZ_PrmId, PrZ_TwrKod) VALUES (@p0, 'FILTR')", products);
 
@@ -125,6 +125,7 @@ namespace AtomStore.Tests
             Assert.Equal(new[] { "quantity_discount", "quantity_discount", "amount_gratis", "products_gratis" }, promotions.Select(p => p.Attribute("type").Value));
             Assert.Equal(new[] { 10m, 20m }, promotions[0].Element("discounts").Elements().Select(d => (decimal)d.Attribute("from")));
             Assert.Equal(new[] { "GRUSZKA", "JABLKO" }, promotions[1].Element("main_items").Elements("akronim").Select(a => a.Value));
+            Assert.Equal(new[] { 1m, 5m }, promotions[1].Element("discounts").Elements().Select(d => (decimal)d.Attribute("from")));
             Assert.Equal("KUBEK", promotions[2].Element("gratis_items").Element("akronim").Value);
             Assert.Equal("FILTR", promotions[3].Element("gratis_items").Element("akronim").Value);
 

@@ -35,7 +35,8 @@ namespace AtomStore.Tests
             int ro1 = Dated(308, customer, "2026-01-01", 10), ro2 = Dated(308, customer, "2026-02-01", 30), ro3 = Dated(308, customer, "2026-03-01", 20);
             Sql("INSERT INTO DokAtrybuty (DAt_TrNID, DAt_Kod, DAt_WartoscTxt) VALUES (@p0, 'KURIER', 'DPD')", ro2);
             int item = Sql("INSERT INTO TraElem (TrE_TrNId, TrE_Lp, TrE_TwrKod, TrE_IloscJM, TrE_Jm, TrE_WartoscNettoWal, TrE_Stawka) VALUES (@p0, 1, 'KAWA', 2, 'szt', 25, 23)", ro2);
-            Sql("INSERT INTO TrEAtrybuty (TrA_TrEId, TrA_Kod, TrA_Wartosc) VALUES (@p0, 'KOLOR', 'czarny')", item);
+            int item2 = Sql("INSERT INTO TraElem (TrE_TrNId, TrE_Lp, TrE_TwrKod, TrE_IloscJM, TrE_Jm, TrE_WartoscNettoWal, TrE_Stawka) VALUES (@p0, 2, 'MLEKO', 1, 'szt', 4, 5)", ro2);
+            Sql("INSERT INTO TrEAtrybuty (TrA_TrEId, TrA_Kod, TrA_Wartosc) VALUES (@p0, 'KOLOR', 'czarny'), (@p1, 'KOLOR', 'biały')", item, item2);
             int invoice = Dated(302, customer, "2026-03-05"), receipt = Dated(305, customer, "2026-03-06");
             Sql("INSERT INTO TraNagRelacje (TrR_TrNId, TrR_RelTrNId) VALUES (@p0, @p1)", ro1, invoice);
 
@@ -45,6 +46,7 @@ namespace AtomStore.Tests
             Assert.Equal("DPD", byAmount[0].Element("Attributes").Element("Attribute").Element("Value").Value);
             var line = byAmount[0].Element("Items").Element("Item");
             Assert.Equal(("KAWA", "2", "25.00", "czarny"), (line.Element("ArticleCode").Value, line.Element("Quantity").Value, line.Element("Price").Value, line.Element("Attributes").Element("Attribute").Element("Value").Value));
+            Assert.Equal("biały", byAmount[0].Element("Items").Elements("Item").Last().Element("Attributes").Element("Attribute").Element("Value").Value);
             Assert.Equal(new[] { ro1.ToString() }, Ids(client.GetSalesOrderList(User, Password, null, customer, new DateTime(2025, 1, 1), "Date", false)).Take(1));
             Assert.Null(XDocument.Parse(client.GetSalesOrderHeaderList(User, Password, null, customer, null, null, true)).Root.Element("Document").Element("Items"));
 

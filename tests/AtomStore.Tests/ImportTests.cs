@@ -80,6 +80,9 @@ namespace AtomStore.Tests
             Assert.Equal("OK", kb.Element("result").Value);
             Assert.Matches(@"^KB/\d+/\d{4}$", kb.Element("message").Value);
             Assert.Equal("Pusty dokument KB", Return(client.AddDocumentKB(User, Password, Xml("<Documents/>"))).Element("message").Value);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal("Nieprawidłowa kwota dokumentu KB", Return(client.AddDocumentKB(User, Password, Xml("<Documents><Amount>dużo</Amount></Documents>"))).Element("message").Value);
+            Assert.True(watch.Elapsed.TotalSeconds < EvraTo_AtomStore.Settings.GetSalesInvoicePDFTimeOut / 2, "the worker's rejection was only read after the timeout");
 
             Assert.Matches(@"^KP/\d+/\d{4}$", Return(client.SetSalesOrderPayment(User, Password, 91001, null, 1, 10.5m, "PLN")).Element("message").Value);
             string guid = Guid.NewGuid().ToString();
@@ -139,14 +142,15 @@ namespace AtomStore.Tests
             client.AddPhotoListToProForma(User, Password, new[]
             {
                 new ODBPhoto { DocumentId = proForma, FileName = "przod.jpg", PhotoData = new byte[] { 1, 2, 3 } },
-                new ODBPhoto { DocumentId = proForma, FileName = "tyl.jpg", PhotoData = new byte[] { 4 } }
+                new ODBPhoto { DocumentId = proForma, FileName = "aparat/tyl.jpg", PhotoData = new byte[] { 4 } }
             });
             var request = XDocument.Load(Queued().Single(f => XDocument.Load(f).Root.Element("IdDoc").Value == proForma.ToString())).Root;
             Assert.Equal(obd.ToString(), request.Element("IdOBD").Value);
             Assert.Equal("FOTO", request.Element("Customer").Value);
             var photos = request.Element("Photos").Elements("Path").ToList();
-            Assert.Equal(new[] { "przod.jpg", "tyl.jpg" }, photos.Select(p => p.Attribute("FileName").Value));
+            Assert.Equal(new[] { "przod.jpg", "aparat/tyl.jpg" }, photos.Select(p => p.Attribute("FileName").Value));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(photos[0].Value));
+            Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(Directory.GetFiles(SettingsMain.Default.photoFilePath, "*_tyl.jpg").Single()));
 
             client.AddPhotoToProForma(User, Password, 999999, "x.jpg", new byte[] { 1 });
             Assert.Equal(before + 1, Queued().Length);

@@ -151,6 +151,7 @@ namespace QuataRel.Services
                 try { startWelbelioXlAtomStoreXmlLoader(); } catch (Exception exception) { sayException(user, "AddDocumentKB", exception); }
 
                 path = $"{EvraTo_AtomStore.Settings.recivedLoadedFolder}\\response_{Path.GetFileNameWithoutExtension(filename)}.xml";
+                string pathBad = Path.Combine(EvraTo_AtomStore.Settings.recivedBadFolder, Path.GetFileNameWithoutExtension(filename) + "_errMsg" + Path.GetExtension(filename));
 
                 Stopwatch stopwatch = new Stopwatch();
 
@@ -188,9 +189,8 @@ namespace QuataRel.Services
                             return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML_XDocument(true, $"{KbNo}", 1).ToString();
                     }
 
-                } while (stopwatch.Elapsed.TotalSeconds < EvraTo_AtomStore.Settings.GetSalesInvoicePDFTimeOut);
+                } while (!File.Exists(pathBad) && stopwatch.Elapsed.TotalSeconds < EvraTo_AtomStore.Settings.GetSalesInvoicePDFTimeOut);
 
-                string pathBad = Path.Combine(EvraTo_AtomStore.Settings.recivedBadFolder, Path.GetFileNameWithoutExtension(filename) + "_errMsg" + Path.GetExtension(filename));
                 if (File.Exists(pathBad))
                 {
                     string err = File.ReadAllText(pathBad);

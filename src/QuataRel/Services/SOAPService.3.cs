@@ -139,13 +139,14 @@ namespace QuataRel.Services
                 {
                     try
                     {
-                        string filePath = string.Format("{0}{1}_{2}", photoFolder, Guid.NewGuid(), photo.FileName);
+                        string filePath = string.Format("{0}{1}_{2}", photoFolder, Guid.NewGuid(), Path.GetFileName(photo.FileName.Replace('\\', '/')));
                         saveFile(filePath, photo.PhotoData);
                         savedFiles.Add(filePath, photo.FileName);
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine("Błąd podczas zapisywania pliku {0}, {1}", photo.FileName, ex.Message);
+                        return EvraTo_AtomStoreService.getReturnXML(false, string.Format("Błąd podczas zapisywania pliku {0}, {1}", photo.FileName, ex.Message), null);
                     }
                 }
 
@@ -217,9 +218,9 @@ namespace QuataRel.Services
                 if (customerId.HasValue)
                     foundId = atom.getCustomerId(null, null, customerId);
                 if (!string.IsNullOrWhiteSpace(code))
-                    foundId = atom.getCustomerId(null, code, null);
+                    foundId = atom.getCustomerId(null, code, null) ?? foundId;
                 if (!string.IsNullOrWhiteSpace(vatNumber))
-                    foundId = atom.getCustomerId(vatNumber, null, null);
+                    foundId = atom.getCustomerId(vatNumber, null, null) ?? foundId;
 
                 if (!foundId.HasValue || foundId == 0)
                 {

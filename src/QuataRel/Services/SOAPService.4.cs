@@ -229,7 +229,7 @@ namespace QuataRel.Services
                                 XElement item = new XElement("Item",
                                     new XElement("Id", it.Field<int>("TrE_TrNId")),
                                     new XElement("ArticleCode", it.Field<string>("TrE_TwrKod")),
-                                    new XElement("Quantity", Math.Round(it.Field<decimal>("TrE_IloscJM")).ToString().Replace(".", ",")),
+                                    new XElement("Quantity", it.Field<decimal>("TrE_IloscJM").ToString("0.####").Replace(".", ",")),
                                     new XElement("Unit", it.Field<string>("TrE_Jm")),
                                     new XElement("Price", it.Field<byte>("TrN_TypNB") == 1 ? it["TrE_WartoscNettoWal"].ToString() : it["TrE_WartoscBruttoWal"].ToString()),
                                     new XElement("IsNet", it.Field<byte>("TrN_TypNB") == 1 ? "1" : "0"),
@@ -239,7 +239,7 @@ namespace QuataRel.Services
 
 
                                 //atrybuty pozycji zamówienia
-                                var attrsi = atom.GetDocumentItemsAtr(dr.Field<int>("Id"));
+                                var attrsi = atom.GetDocumentItemsAtr(it.Field<int>("TrE_TrEID"));
                                 if (attrsi != null)
                                 {
                                     XElement attributes = new XElement("Attributes");

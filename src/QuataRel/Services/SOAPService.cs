@@ -61,7 +61,10 @@ namespace QuataRel.Services
                             if (main_items_group.Length > 0 && main_items_group != "<nie określono>")
                             {
                                 if (hashPromGroupId.ContainsKey(main_items_group))
+                                {
+                                    xPromotion.Remove();
                                     xPromotion = hashPromGroupId[main_items_group];
+                                }
                                 else if (main_items_group.Length > 0 && main_items_group != "<nie określono>")
                                 {
                                     DataTable dtg;
@@ -458,7 +461,7 @@ namespace QuataRel.Services
                             {
                                 throw new Exception("Timeout");
                             }
-                        } while (articlePackageGenerator.IsAlive || !File.Exists(fileName.ToString()));
+                        } while (articlePackageGenerator.IsAlive && !File.Exists(fileName.ToString()));
 
                         if (!File.Exists(fileName.ToString()))
                         {
@@ -509,7 +512,7 @@ namespace QuataRel.Services
                             {
                                 throw new Exception("Timeout");
                             }
-                        } while (customerPackageGenerator.IsAlive || !File.Exists(fileName.ToString()));
+                        } while (customerPackageGenerator.IsAlive && !File.Exists(fileName.ToString()));
 
                         if (!File.Exists(fileName.ToString()))
                         {
