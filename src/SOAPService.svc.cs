@@ -90,7 +90,7 @@ namespace QuataRel.Services
                         c++;
                         if (c >= max)
                             throw new Exception("Timeout");
-                    } while (articlePriceListGenerator.IsAlive || !File.Exists(sb.ToString()));
+                    } while (articlePriceListGenerator.IsAlive && !File.Exists(sb.ToString()));
                     if (!File.Exists(sb.ToString()))
                         throw new Exception("Brak paczki");
                 }
@@ -134,7 +134,7 @@ namespace QuataRel.Services
                         c++;
                         if (c >= max)
                             throw new Exception("Timeout");
-                    } while (articleQuantityPackageGenerator.IsAlive || !File.Exists(sb.ToString()));
+                    } while (articleQuantityPackageGenerator.IsAlive && !File.Exists(sb.ToString()));
                     if (!File.Exists(sb.ToString()))
                         throw new Exception("Brak paczki");
                 }
@@ -178,7 +178,7 @@ namespace QuataRel.Services
                         c++;
                         if (c >= max)
                             throw new Exception("Timeout");
-                    } while (articleQuantityPackageGenerator.IsAlive || !File.Exists(sb.ToString()));
+                    } while (articleQuantityPackageGenerator.IsAlive && !File.Exists(sb.ToString()));
                     if (!File.Exists(sb.ToString()))
                         throw new Exception("Brak paczki");
                 }
@@ -222,7 +222,7 @@ namespace QuataRel.Services
                         c++;
                         if (c >= max)
                             throw new Exception("Timeout");
-                    } while (articleQuantityPackageGenerator.IsAlive || !File.Exists(sb.ToString()));
+                    } while (articleQuantityPackageGenerator.IsAlive && !File.Exists(sb.ToString()));
                     if (!File.Exists(sb.ToString()))
                         throw new Exception("Brak paczki");
                 }
@@ -266,7 +266,7 @@ namespace QuataRel.Services
                         c++;
                         if (c >= max)
                             throw new Exception("Timeout");
-                    } while (articleQuantityPackageGenerator.IsAlive || !File.Exists(sb.ToString()));
+                    } while (articleQuantityPackageGenerator.IsAlive && !File.Exists(sb.ToString()));
                     if (!File.Exists(sb.ToString()))
                         throw new Exception("Brak paczki");
                 }
@@ -328,6 +328,9 @@ namespace QuataRel.Services
             int result = -1;
             try
             {
+                // inna paczka ilości w trakcie generowania: czekam aż się zakończy, zanim zacznę swoją
+                if (articleQuantityPackageGenerator != null && articleQuantityPackageGenerator.Name != "articleQuantityOnWarehousePackage" && !articleQuantityPackageGenerator.Join(SettingsMain.Default.ArticlePackageTimeOutInSec * 1000))
+                    throw new Exception("Timeout");
                 if (articleQuantityPackageGenerator == null || !articleQuantityPackageGenerator.IsAlive)
                 {
                     var warehouseCodeList = GetWarehouseCodeListByString2(warehouseCodes);
@@ -355,7 +358,7 @@ namespace QuataRel.Services
                                 File.Delete(existingFile);
                             }
                         }
-                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityOnWarehousePackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, quantityFromLastTwoDays, true, SettingsMain.Default.IncludeRecipeStock); });
+                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityOnWarehousePackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, quantityFromLastTwoDays, true, SettingsMain.Default.IncludeRecipeStock); }) { Name = "articleQuantityOnWarehousePackage" };
                         articleQuantityPackageGenerator.Start();
                     }
                 }
@@ -389,11 +392,13 @@ namespace QuataRel.Services
             int result = -1;
             try
             {
+                // inna paczka ilości w trakcie generowania: czekam aż się zakończy, zanim zacznę swoją
+                if (articleQuantityPackageGenerator != null && articleQuantityPackageGenerator.Name != "articleQuantityOnWarehouseDiffPackage" && !articleQuantityPackageGenerator.Join(SettingsMain.Default.ArticlePackageTimeOutInSec * 1000))
+                    throw new Exception("Timeout");
                 if (articleQuantityPackageGenerator == null || !articleQuantityPackageGenerator.IsAlive)
                 {
                     var warehouseCodeList = GetWarehouseCodeListByString2(warehouseCodes);
                     var tempDate = lastSyncDate;
-                    lastSyncDate = atom.GetDateTimeSql().AddMinutes(-3); // От последней синхронизации с атомом минус 3 минуты
                     int startDays = atom.DaysFromMilenium(tempDate);
                     int endDays = atom.DaysFromMilenium(atom.GetDateTimeSql());
                     int daysDiff = endDays - startDays + 1;
@@ -422,7 +427,8 @@ namespace QuataRel.Services
                                 File.Delete(existingFile);
                             }
                         }
-                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityOnWarehouseDiffPackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, true, true, SettingsMain.Default.IncludeRecipeStock, daysDiff); });
+                        lastSyncDate = atom.GetDateTimeSql().AddMinutes(-3); // От последней синхронизации с атомом минус 3 минуты
+                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityOnWarehouseDiffPackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, true, true, SettingsMain.Default.IncludeRecipeStock, daysDiff); }) { Name = "articleQuantityOnWarehouseDiffPackage" };
                         articleQuantityPackageGenerator.Start();
                     }
                 }
@@ -456,11 +462,13 @@ namespace QuataRel.Services
             int result = -1;
             try
             {
+                // inna paczka ilości w trakcie generowania: czekam aż się zakończy, zanim zacznę swoją
+                if (articleQuantityPackageGenerator != null && articleQuantityPackageGenerator.Name != "articleQuantityDiffPackage" && !articleQuantityPackageGenerator.Join(SettingsMain.Default.ArticlePackageTimeOutInSec * 1000))
+                    throw new Exception("Timeout");
                 if (articleQuantityPackageGenerator == null || !articleQuantityPackageGenerator.IsAlive)
                 {
                     var warehouseCodeList = GetWarehouseCodeListByString(SettingsMain.Default.WarehouseCodeList);
                     var tempDate = lastSyncDate;
-                    lastSyncDate = atom.GetDateTimeSql().AddMinutes(-3); // От последней синхронизации с атомом минус 3 минуты
                     int startDays = atom.DaysFromMilenium(tempDate);
                     int endDays = atom.DaysFromMilenium(atom.GetDateTimeSql());
                     int daysDiff = endDays - startDays + 1;
@@ -489,7 +497,8 @@ namespace QuataRel.Services
                                 File.Delete(existingFile);
                             }
                         }
-                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityDiffPackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, true, false, SettingsMain.Default.IncludeRecipeStock, daysDiff); });
+                        lastSyncDate = atom.GetDateTimeSql().AddMinutes(-3); // От последней синхронизации с атомом минус 3 минуты
+                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityDiffPackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, true, false, SettingsMain.Default.IncludeRecipeStock, daysDiff); }) { Name = "articleQuantityDiffPackage" };
                         articleQuantityPackageGenerator.Start();
                     }
                 }
@@ -521,6 +530,9 @@ namespace QuataRel.Services
             int result = -1;
             try
             {
+                // inna paczka ilości w trakcie generowania: czekam aż się zakończy, zanim zacznę swoją
+                if (articleQuantityPackageGenerator != null && articleQuantityPackageGenerator.Name != "articleQuantityPackage" && !articleQuantityPackageGenerator.Join(SettingsMain.Default.ArticlePackageTimeOutInSec * 1000))
+                    throw new Exception("Timeout");
                 if (articleQuantityPackageGenerator == null || !articleQuantityPackageGenerator.IsAlive)
                 {
                     var warehouseCodeList = GetWarehouseCodeListByString(SettingsMain.Default.WarehouseCodeList);
@@ -548,7 +560,7 @@ namespace QuataRel.Services
                                 File.Delete(existingFile);
                             }
                         }
-                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityPackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, false, false, SettingsMain.Default.IncludeRecipeStock); });
+                        articleQuantityPackageGenerator = new Thread(() => { atom.generateArticleQuantityListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityPackage.xml", SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount, SettingsMain.Default.ArticleQuantityIsZeroWithoutAttributeCode, warehouseCodeList, false, false, SettingsMain.Default.IncludeRecipeStock); }) { Name = "articleQuantityPackage" };
                         articleQuantityPackageGenerator.Start();
                     }
                 }

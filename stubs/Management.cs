@@ -16,7 +16,7 @@ namespace System.Management
         public object this[string propertyName] => properties[propertyName];
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly List<ManagementObject> items;
 
@@ -25,6 +25,8 @@ namespace System.Management
         public int Count => items.Count;
 
         public IEnumerator GetEnumerator() => items.GetEnumerator();
+
+        public void Dispose() { }
     }
 
     public class ManagementObjectSearcher : IDisposable

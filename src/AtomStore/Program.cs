@@ -130,7 +130,7 @@ namespace QuataRel
                         if (args.Contains("config"))
                         {
                             int config = Array.IndexOf(args, "config");
-                            EvraTo_AtomStore.Settings.configFileName = args[config + 1];
+                            EvraTo_AtomStore.Settings.configFileName = config + 1 < args.Length ? args[config + 1] : null;
                             Console.WriteLine(EvraTo_AtomStore.Settings.configFileName);
                             if (!File.Exists(EvraTo_AtomStore.Settings.configFileName))
                             {

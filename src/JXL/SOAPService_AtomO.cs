@@ -321,7 +321,7 @@ namespace QuataRel.Services
                     Console.WriteLine("{0} {1}", process.StartInfo.FileName, process.StartInfo.Arguments);
                     process.Start();
                 }
-                if (!process.HasExited)
+                if (process != null && !process.HasExited)
                     process.WaitForExit(6000);
 
                 foreach (string file in new List<string>(Directory.GetFiles(Path.GetDirectoryName(filePath))))
@@ -348,6 +348,10 @@ namespace QuataRel.Services
             {
                 throw new FaultException($"błąd wydruku: " + ex.Message);
             }
+            finally
+            {
+                process?.Dispose();
+            }
         }
 
         /// <summary>
@@ -358,10 +362,13 @@ namespace QuataRel.Services
             if (string.IsNullOrWhiteSpace(printerName))
                 return false;
 
-            foreach (var printer in GetPrintersByWmi())
+            using (var printers = GetPrintersByWmi())
             {
-                if (((System.Management.ManagementObject)(printer))["Name"].ToString() == printerName)
-                    return true;
+                foreach (var printer in printers)
+                {
+                    if (((System.Management.ManagementObject)(printer))["Name"].ToString() == printerName)
+                        return true;
+                }
             }
             return false;
         }
@@ -371,8 +378,8 @@ namespace QuataRel.Services
         /// </summary>
         private System.Management.ManagementObjectCollection GetPrintersByWmi()
         {
-            System.Management.ManagementObjectSearcher objMOS = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Printer");
-            return objMOS.Get();
+            using (System.Management.ManagementObjectSearcher objMOS = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Printer"))
+                return objMOS.Get();
         }
 
         #endregion
@@ -728,7 +735,6 @@ namespace QuataRel.Services
                 {
                     DateTime? date = lastSyncDate;
                     var sqlDate = atom.GetDateTimeSql();
-                    lastSyncDate = sqlDate.AddMinutes(-3);
 
                     var priceTypeDic = GetPriceTypeDic();
                     count = atom.GetArticlePriceListCount(currencyCode, SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup, priceTypeDic, date);
@@ -751,6 +757,7 @@ namespace QuataRel.Services
                             if (Path.GetExtension(fileName).ToUpper() == ".XML" && Path.GetFileName(fileName).StartsWith("articlePriceListPackage"))
                                 File.Delete(fileName);
                         }
+                        lastSyncDate = sqlDate.AddMinutes(-3);
 
                         articlePriceListGenerator = new System.Threading.Thread(delegate ()
                                                                                             {

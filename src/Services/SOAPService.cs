@@ -215,6 +215,10 @@ namespace QuataRel.Services
                     throw new FaultException($"nie znaleziono wygenerowanego pliku ");
                 }
             }
+            catch (FaultException fault)
+            {
+                throw fault;
+            }
             catch (Exception ex)
             {
                 sayException(user, "GetExternalReleasePDF", ex);
@@ -311,6 +315,10 @@ namespace QuataRel.Services
                     sayException(user, "GetExternalReleasePDF", $"nie znaleziono wygenerowanego pliku w lokalizacji: '{path}'");
                     throw new FaultException($"nie znaleziono wygenerowanego pliku ");
                 }
+            }
+            catch (FaultException fault)
+            {
+                throw fault;
             }
             catch (Exception ex)
             {
@@ -473,7 +481,7 @@ namespace QuataRel.Services
                 }
                 catch (Exception exWyloguj)
                 {
-                    sayExceptionAndThrowFaultException(user, "GetSalesInvoicePDF", $"błąd usuwania plików {exWyloguj.Message}");
+                    sayException(user, "GetSalesInvoicePDF", $"błąd usuwania plików {exWyloguj.Message}");
                 }
             }
             System.Console.WriteLine("GetSalesInvoicePDF" + System.IO.Directory.GetCurrentDirectory());
@@ -582,7 +590,7 @@ namespace QuataRel.Services
             System.Console.WriteLine("loaderFullPath " + loaderFullPath);
             if (System.IO.File.Exists(loaderFullPath))
             {
-                System.Diagnostics.Process.Start(loaderFullPath);
+                System.Diagnostics.Process.Start(loaderFullPath)?.Dispose();
             }
         }
         private string SaveRecivedObjectToFile(object message, string filePrefix)

@@ -53,7 +53,8 @@ namespace AtomStore.Tests
             AssertPdfOf(invoice, client.GetSalesInvoicePDF(User, Password, invoice, null, null));
             Assert.False(File.Exists(Path.Combine(QuataRel.SettingsMain.Default.RecivedBadFolder, $"pdfRequest_{invoice}_errMsg.xml")), "a repeated request was rejected");
             AssertPdfOf(receipt, client.GetSalesInvoicePDF(User, Password, receipt, 1, true));
-            Assert.ThrowsAny<FaultException>(() => client.GetDocumentPDF(User, Password, 999999, null, null));
+            Assert.Equal("nie znaleziono dokumentu Id '999999'", Assert.ThrowsAny<FaultException>(() => client.GetDocumentPDF(User, Password, 999999, null, null)).Message);
+            Assert.Equal("nie znaleziono dokumentu 'brak.xml'", Assert.ThrowsAny<FaultException>(() => client.GetExternalReleasePDF(User, Password, null, "brak.xml")).Message);
             Assert.Contains("nie znaleziono FS / PA", Assert.ThrowsAny<FaultException>(() => client.GetSalesInvoicePDF(User, Password, release, null, null)).Message);
         }
 

@@ -403,6 +403,7 @@ namespace QuataRel.Services
                     else
                     {
                         sayException(user, "GetSalesInvoiceXml", ex);
+                        throw new FaultException(ex.Message);
                     }
                 }
                 finally
@@ -416,7 +417,7 @@ namespace QuataRel.Services
                         sayException(user, "GetSalesInvoiceXml", string.Format("błąd wylogowania sesji Optimy: {0}", ex.Message));
 
                     }
-                    if (OptimaLoginorMutex != null) OptimaLoginorMutex.ReleaseMutex();
+                    if (OptimaLoginorMutex != null) { OptimaLoginorMutex.ReleaseMutex(); OptimaLoginorMutex.Dispose(); }
                 }
 
                 if (proba == 100)

@@ -334,7 +334,6 @@ namespace QuataRel.Services
                 if (articlePackageGenerator == null || !articlePackageGenerator.IsAlive)
                 {
                     DateTime? date = lastSyncDate;
-                    lastSyncDate = atom.GetDateTimeSql().AddMinutes(-3); 
 
                     int noPackages = -1;
                     if (date != null)
@@ -371,6 +370,7 @@ namespace QuataRel.Services
                                 File.Delete(fileToDel); //usuń plik
                             }
                         }
+                        lastSyncDate = atom.GetDateTimeSql().AddMinutes(-3);
 
                         Dictionary <string,string> articleGroupReplaceDic = null;
                         if (SettingsMain.Default.ArticleGroupReplace != null && SettingsMain.Default.ArticleGroupReplace.Count > 0)
