@@ -30,21 +30,20 @@ namespace QuataRel
         {
             Uri baseUrl = new Uri(SettingsMain.Default.SoapAddress);
 
-            Process netshConfHttps = new Process();
-            netshConfHttps.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
-            netshConfHttps.StartInfo.Arguments = string.Format("http delete sslcert ipport = 0.0.0.0:{0}", baseUrl.Port);
-            netshConfHttps.Start();
-            netshConfHttps.WaitForExit();
+            Process netshDeleteSslCert = new Process();
+            netshDeleteSslCert.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
+            netshDeleteSslCert.StartInfo.Arguments = string.Format("http delete sslcert ipport = 0.0.0.0:{0}", baseUrl.Port);
+            netshDeleteSslCert.Start();
+            netshDeleteSslCert.WaitForExit();
 
-            Process netshConfHttps2 = new Process();
-            netshConfHttps2.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
-            netshConfHttps2.StartInfo.Arguments = string.Format("http delete urlacl url=https://+:{0}/", baseUrl.Port);
-            netshConfHttps2.Start();
-            netshConfHttps2.WaitForExit();
+            Process netshDeleteUrlAcl = new Process();
+            netshDeleteUrlAcl.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
+            netshDeleteUrlAcl.StartInfo.Arguments = string.Format("http delete urlacl url=https://+:{0}/", baseUrl.Port);
+            netshDeleteUrlAcl.Start();
+            netshDeleteUrlAcl.WaitForExit();
         }
         public static void Main(string[] args)
         {
-            var optimaPath = SettingsMain.Default.OptimaPath;
             WelbelioWorkflowSettings.ConnectionString = GetConnectionString();
 
             AppDomain CurrentDomain = AppDomain.CurrentDomain;
@@ -94,17 +93,17 @@ namespace QuataRel
                     Console.WriteLine("File must be a .pfx file. Program does not have access to that type of file.");
                 }
 
-                Process netshConfHttps = new Process();
-                netshConfHttps.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
-                netshConfHttps.StartInfo.Arguments = string.Format("http add urlacl url=https://+:{0}/ user={1}", adress.Port, Environment.UserName);
-                netshConfHttps.Start();
-                netshConfHttps.WaitForExit();
+                Process netshAddUrlAcl = new Process();
+                netshAddUrlAcl.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
+                netshAddUrlAcl.StartInfo.Arguments = string.Format("http add urlacl url=https://+:{0}/ user={1}", adress.Port, Environment.UserName);
+                netshAddUrlAcl.Start();
+                netshAddUrlAcl.WaitForExit();
 
-                Process netshConfHttps2 = new Process();
-                netshConfHttps2.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
-                netshConfHttps2.StartInfo.Arguments = string.Format("http add sslcert ipport=0.0.0.0:{0} certhash={1} appid={{{2}}}", adress.Port, UsedCertificate.Thumbprint, Guid.NewGuid());
-                netshConfHttps2.Start();
-                netshConfHttps2.WaitForExit();
+                Process netshAddSslCert = new Process();
+                netshAddSslCert.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), @"netsh.exe");
+                netshAddSslCert.StartInfo.Arguments = string.Format("http add sslcert ipport=0.0.0.0:{0} certhash={1} appid={{{2}}}", adress.Port, UsedCertificate.Thumbprint, Guid.NewGuid());
+                netshAddSslCert.Start();
+                netshAddSslCert.WaitForExit();
 
 
                 //domyślny to settings main https certificate
@@ -150,7 +149,7 @@ namespace QuataRel
                 myReaderQuotas.MaxBytesPerRead = int.MaxValue;
                 myReaderQuotas.MaxDepth = int.MaxValue;
                 myReaderQuotas.MaxNameTableCharCount = int.MaxValue;
-                binding.GetType().GetProperty("ReaderQuotas").SetValue(binding, myReaderQuotas, null);
+                binding.ReaderQuotas = myReaderQuotas;
 
                 host.AddServiceEndpoint(typeof(QuataRel.Services.ISOAPService), binding, "SOAPService");
 
