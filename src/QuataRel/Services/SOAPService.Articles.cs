@@ -207,17 +207,17 @@ namespace QuataRel.Services
         public int GetArticlePackageCount(string user, string password)
         {
             DateTime? lastSyncDate = null;
-            return GetArticlePackageCount_FNK(user, password, false, ref lastSyncDate);
+            return GetArticlePackageCountAndGenerate(user, password, false, ref lastSyncDate);
         }
         public int GetArticlePackageDiffCount(string user, string password, ref DateTime? lastSyncDate)
         {
-            return GetArticlePackageCount_FNK(user, password, false, ref lastSyncDate);
+            return GetArticlePackageCountAndGenerate(user, password, false, ref lastSyncDate);
         }
 
         public int GetArticlePackageFullCount(string user, string password)
         {
             DateTime? lastSyncDate = null;
-            return GetArticlePackageCount_FNK(user, password, true, ref lastSyncDate);
+            return GetArticlePackageCountAndGenerate(user, password, true, ref lastSyncDate);
         }
 
         public List<AGroup> GetGroup(string user, string password, out string error)
@@ -319,7 +319,7 @@ namespace QuataRel.Services
                 return null;
             }
         }
-        public int GetArticlePackageCount_FNK(string user, string password, bool getAllArticles, ref DateTime? lastSyncDate)
+        public int GetArticlePackageCountAndGenerate(string user, string password, bool getAllArticles, ref DateTime? lastSyncDate)
         {
             say(sayTpyes.odbieram, user, "GetAriclePackageCount", "");
             if (!UserAndPasswordIsOk(user, password))
@@ -390,7 +390,7 @@ namespace QuataRel.Services
                         {
                             articlePackageGenerator = new Thread(() =>
                             {
-                                @atom.generateArticleListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articlePackage.xml", articleGroupReplaceDic,
+                                atom.generateArticleListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articlePackage.xml", articleGroupReplaceDic,
                                    null, SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup,
                                    SettingsMain.Default.ArticlesXmlMaxItemsCount, SettingsMain.Default.ArticlePackageOnlyWithAttributeCode, SettingsMain.Default.ArticleHiddenAttriubes, date);
                             });
@@ -401,7 +401,7 @@ namespace QuataRel.Services
                         {
                             articlePackageGenerator = new Thread(() =>
                             {
-                                @atom.generateArticleListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articlePackage.xml", articleGroupReplaceDic,
+                                atom.generateArticleListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articlePackage.xml", articleGroupReplaceDic,
                                    SettingsMain.Default.LastChangeXHours, SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup,
                                    SettingsMain.Default.ArticlesXmlMaxItemsCount, SettingsMain.Default.ArticlePackageOnlyWithAttributeCode, SettingsMain.Default.ArticleHiddenAttriubes);
                             });
@@ -411,7 +411,7 @@ namespace QuataRel.Services
                         {
                             articlePackageGenerator = new Thread(() =>
                             {
-                                @atom.generateArticleListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articlePackage.xml", articleGroupReplaceDic,
+                                atom.generateArticleListXML(SettingsMain.Default.ArticlePackageTempFolder + @"\articlePackage.xml", articleGroupReplaceDic,
                                    null, SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup,
                                    SettingsMain.Default.ArticlesXmlMaxItemsCount, SettingsMain.Default.ArticlePackageOnlyWithAttributeCode, SettingsMain.Default.ArticleHiddenAttriubes, null);
                             });
@@ -553,7 +553,7 @@ namespace QuataRel.Services
             }
             byte[] ret = atom.getFile(fileId, "");
             if (ret != null)
-                say(sayTpyes.zwracam, user, "GetFileById", ((float)(ret.Length) / 1024.0f).ToString());
+                say(sayTpyes.zwracam, user, "GetFileById", (ret.Length / 1024.0f).ToString());
             else
                 sayException(user, "GetFileById", "brak pliku");
 
@@ -576,7 +576,7 @@ namespace QuataRel.Services
             }
             byte[] ret = atom.getFile(0,fileName);
             if (ret != null)
-                say(sayTpyes.zwracam, user, "GetFile", ((float)(ret.Length) / 1024.0f).ToString());
+                say(sayTpyes.zwracam, user, "GetFile", (ret.Length / 1024.0f).ToString());
             else
                 sayException(user, "GetFile", "brak pliku");
 

@@ -136,8 +136,8 @@ namespace QuataRel.Services
                 {
                     try
                     {
-                        var XMLInString = JsonConvert.SerializeObject(new FileTask { ObjectId = docId });
-                        DoneOnLoaderWorker(user, password, XMLInString, "ConfirmDocument", out int exitCode);
+                        var taskJson = JsonConvert.SerializeObject(new FileTask { ObjectId = docId });
+                        DoneOnLoaderWorker(user, password, taskJson, "ConfirmDocument", out int exitCode);
                         return exitCode;
                     }
                     catch (Exception ex)
@@ -392,8 +392,8 @@ namespace QuataRel.Services
             if (settlement == true) { confirmSettlement = 2; }
             try
             {
-                var XMLInString = JsonConvert.SerializeObject(new FileTask { ObjectId = roId, ObjectTypeId= isFA?1:2, ObjectType2Id = confirmSettlement });
-                DoneOnLoaderWorker(user, password, XMLInString, "GenerateFA_PAFromRO", out exitCode);
+                var taskJson = JsonConvert.SerializeObject(new FileTask { ObjectId = roId, ObjectTypeId= isFA?1:2, ObjectType2Id = confirmSettlement });
+                DoneOnLoaderWorker(user, password, taskJson, "GenerateFA_PAFromRO", out exitCode);
                 
                 return exitCode;
             }
@@ -417,8 +417,8 @@ namespace QuataRel.Services
             if (settlement) { confirmSettlement = 2; }
             try
             {
-                var XMLInString = JsonConvert.SerializeObject(new FileTask { ObjectId = wzId, ObjectTypeId=confirmSettlement });
-                DoneOnLoaderWorker(user, password, XMLInString, "GenerateFAFromWZConfirmSettlement", out exitCode);
+                var taskJson = JsonConvert.SerializeObject(new FileTask { ObjectId = wzId, ObjectTypeId=confirmSettlement });
+                DoneOnLoaderWorker(user, password, taskJson, "GenerateFAFromWZConfirmSettlement", out exitCode);
                 return exitCode;
             }
             catch (Exception ex)
@@ -436,8 +436,8 @@ namespace QuataRel.Services
             if (settlement) { confirmSettlement = 2; }
             try
             {
-                var XMLInString = JsonConvert.SerializeObject(new FileTask { ObjectId = roId, ObjectTypeId = confirmSettlement });
-                DoneOnLoaderWorker(user, password, XMLInString, "GenerateFAFromROConfirmSettlement", out exitCode);
+                var taskJson = JsonConvert.SerializeObject(new FileTask { ObjectId = roId, ObjectTypeId = confirmSettlement });
+                DoneOnLoaderWorker(user, password, taskJson, "GenerateFAFromROConfirmSettlement", out exitCode);
                 return exitCode;
             }
             catch (Exception ex)
@@ -451,8 +451,8 @@ namespace QuataRel.Services
         {
             try
             {
-                var XMLInString = JsonConvert.SerializeObject(new FileTask { ObjectId = wzId });
-                DoneOnLoaderWorker(user, password, XMLInString, "GeneratePAFromWZ", out int exitCode);
+                var taskJson = JsonConvert.SerializeObject(new FileTask { ObjectId = wzId });
+                DoneOnLoaderWorker(user, password, taskJson, "GeneratePAFromWZ", out int exitCode);
                 return exitCode;
             }
             catch (Exception ex)
@@ -466,8 +466,8 @@ namespace QuataRel.Services
         {
             try
             {
-                var XMLInString = JsonConvert.SerializeObject(new FileTask { ObjectId = roId });
-                DoneOnLoaderWorker(user, password, XMLInString, "GenerateWZFromRO", out int exitCode);
+                var taskJson = JsonConvert.SerializeObject(new FileTask { ObjectId = roId });
+                DoneOnLoaderWorker(user, password, taskJson, "GenerateWZFromRO", out int exitCode);
                 return exitCode;
             }
             catch (Exception ex)
@@ -600,8 +600,7 @@ namespace QuataRel.Services
 
         public string GetSettlementsFullList(string user, string password)
         {
-            string method = "GetSettlementsFullList";
-            return GetSettlementsBy(user, password, method);
+            return GetSettlementsBy(user, password, "GetSettlementsFullList");
         }
 
         private string GetSettlementsBy(string user, string password, string method, int? customerId = null)
@@ -728,8 +727,7 @@ namespace QuataRel.Services
             var count = -1;
             try
             {
-                var currencyCode = "PLN";
-                currencyCode = "";
+                var currencyCode = "";
 
                 if (articlePriceListGenerator == null || !articlePriceListGenerator.IsAlive)
                 {

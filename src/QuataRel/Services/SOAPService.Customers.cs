@@ -459,7 +459,7 @@ namespace QuataRel.Services
                                 File.Delete(file);
                         }
                         if (SettingsMain.Default.CustomerXmlMaxItemsCount > 0)
-                            packageCount = Convert.ToInt32(Math.Ceiling((decimal)customerCount / (decimal)SettingsMain.Default.CustomerXmlMaxItemsCount));
+                            packageCount = Convert.ToInt32(Math.Ceiling((decimal)customerCount / SettingsMain.Default.CustomerXmlMaxItemsCount));
                         else
                             packageCount = 1;
                         lastCustomerPackageCount = packageCount;

@@ -545,7 +545,7 @@ namespace QuataRel.Services
             {
                 retMsg = "Błąd wewnętrzny wykonania procedury: " + error;
                 say(sayTpyes.zwracam, user, "GetSalesOrderStatus", "-2");
-                return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, (int)-2);
+                return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, -2);
             }
             else if (getDocumentStatus == -1 && IsPlainFileName(xmlFileName))
             {
@@ -553,7 +553,7 @@ namespace QuataRel.Services
                 {
                     retMsg = "Plik został wczytany, a następnie usunięty z O!";
                     say(sayTpyes.zwracam, user, "GetSalesOrderStatus", "-3");
-                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, (int)-3);
+                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, -3);
                 }
                 string path = Path.GetFileNameWithoutExtension(xmlFileName) + @"_errMsg.xml";
                 if (File.Exists(SettingsMain.Default.RecivedBadFolder + "\\" + path))
@@ -566,14 +566,14 @@ namespace QuataRel.Services
                 {
                     retMsg = "Plik niezostał poprawnie wczytany";
                     say(sayTpyes.zwracam, user, "GetSalesOrderStatus", "-4");
-                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, (int)-4);
+                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, -4);
                 }
                 else if (File.Exists(SettingsMain.Default.RecivedFolder + "\\" + xmlFileName))
                 {
                     startWelbelioXlAtomStoreXmlLoader();
                     retMsg = "Plik niezostał jeszcze przetworznoy";
                     say(sayTpyes.zwracam, user, "GetSalesOrderStatus", "-5");
-                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, (int)-5);
+                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, -5);
                 }
 
             }
@@ -582,7 +582,7 @@ namespace QuataRel.Services
 
 
             say(sayTpyes.zwracam, user, "GetSalesOrderStatus", "-6");
-            return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, (int)-6);
+            return EvraTo_AtomStore.EvraTo_AtomStoreService.getReturnXML(false, retMsg, -6);
         }
 
 
@@ -664,7 +664,7 @@ namespace QuataRel.Services
             {
                 retMessage = "Błąd wewnętrzny wykonania procedury: " + error;
                 say(sayTpyes.zwracam, user, "GetExternalReleaseStatus", "-2");
-                return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, (int)-2, idTraNag);
+                return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, -2, idTraNag);
             }
             else if (getDocumentStatus == -1 && IsPlainFileName(identifier))
             {
@@ -683,7 +683,7 @@ namespace QuataRel.Services
                     else
                     {
                         say(sayTpyes.zwracam, user, "GetDocumentStatus", retVal);
-                        return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, (int)errorCode, idTraNag);
+                        return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, errorCode, idTraNag);
                     }
 
 
@@ -725,14 +725,14 @@ namespace QuataRel.Services
                 {
                     retMessage = "Plik niezostał poprawnie wczytany";
                     say(sayTpyes.zwracam, user, "GetDocumentStatus", "-4");
-                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, (int)-4, idTraNag);
+                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, -4, idTraNag);
                 }
                 else if (File.Exists(SettingsMain.Default.RecivedFolder + "\\" + identifier))
                 {
                     startWelbelioXlAtomStoreXmlLoader();
                     retMessage = "Plik niezostał jeszcze przetworznoy";
                     say(sayTpyes.zwracam, user, "GetDocumentStatus", "-5");
-                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, (int)-5, idTraNag);
+                    return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, -5, idTraNag);
                 }
 
             }
@@ -741,7 +741,7 @@ namespace QuataRel.Services
 
 
             say(sayTpyes.zwracam, user, "GetDocumentStatus", "-6");
-            return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, (int)-6);
+            return EvraTo_AtomStore.EvraTo_AtomStoreService.getRespose(false, retMessage, -6);
         }
         #endregion
 

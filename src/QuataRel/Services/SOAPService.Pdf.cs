@@ -70,9 +70,9 @@ namespace QuataRel.Services
                     if (System.IO.File.Exists(returnPath))
                     {
                         System.Threading.Thread.Sleep(500);
-                        XDocument xDoc2 = System.Xml.Linq.XDocument.Load(returnPath);
-                        string KpNo = xDoc2.Element("Documents").Element("KpNo").Value;
-                        if (!string.IsNullOrWhiteSpace(xDoc2.Element("Documents").Element("Error").Value))
+                        XDocument responseDoc = System.Xml.Linq.XDocument.Load(returnPath);
+                        string KpNo = responseDoc.Element("Documents").Element("KpNo").Value;
+                        if (!string.IsNullOrWhiteSpace(responseDoc.Element("Documents").Element("Error").Value))
                         {
                             return EvraTo_AtomStoreService.getReturnXML_XDocument(false, "error", -1).ToString();
                         }
@@ -162,7 +162,7 @@ namespace QuataRel.Services
                     int status = 0;
                     var file = string.Empty;
                     int tmp = 0;
-                    if (atom.getTraNagStatusByFileName(identifier, documentType.HasValue ? (int?)documentType.Value : null, out status, out tmp, out file) == 1 && tmp > 0)
+                    if (atom.getTraNagStatusByFileName(identifier, (int?)documentType, out status, out tmp, out file) == 1 && tmp > 0)
                     {
                         documentId = tmp;
                     }
@@ -173,7 +173,7 @@ namespace QuataRel.Services
                 }
                 else
                 {
-                    if (!atom.TraNagDocumentExists(documentId.Value, documentType.HasValue ? (int?)documentType.Value : null))
+                    if (!atom.TraNagDocumentExists(documentId.Value, (int?)documentType))
                     {
                         sayException(user, "GetExternalReleasePDF", $"nie znaleziono dokumentu Id '{documentId}'");
                         throw new FaultException($"nie znaleziono dokumentu Id '{documentId}'");
@@ -232,11 +232,11 @@ namespace QuataRel.Services
                         System.IO.File.Delete(path);
                     }
                     var fileName = System.IO.Path.GetFileName(path);
-                    var prefix1 = "Kopia " + fileName;
-                    var path1 = path.Replace(fileName, prefix1);
-                    if (System.IO.File.Exists(path1))
+                    var copyFileName = "Kopia " + fileName;
+                    var copyPath = path.Replace(fileName, copyFileName);
+                    if (System.IO.File.Exists(copyPath))
                     {
-                        System.IO.File.Delete(path1);
+                        System.IO.File.Delete(copyPath);
                     }
                 }
                 catch (Exception exWyloguj)
@@ -263,7 +263,7 @@ namespace QuataRel.Services
                     int status = 0;
                     var file = string.Empty;
                     int tmp = 0;
-                    if (atom.getTraNagStatusByFileName(identifier, 306, out status, out tmp, out file) == 1 && tmp > 0)
+                    if (atom.getTraNagStatusByFileName(identifier, (int)EvraTo_AtomStore.Custom_Objects.ADocumentTypes.WZ_zewnętrzne, out status, out tmp, out file) == 1 && tmp > 0)
                     {
                         documentId = tmp;
                     }
@@ -274,7 +274,7 @@ namespace QuataRel.Services
                 }
                 else
                 {
-                    if (!atom.TraNagDocumentExists(documentId.Value, 306))
+                    if (!atom.TraNagDocumentExists(documentId.Value, (int)EvraTo_AtomStore.Custom_Objects.ADocumentTypes.WZ_zewnętrzne))
                     {
                         sayException(user, "GetExternalReleasePDF", $"nie znaleziono dokumentu Id '{documentId}'");
                         throw new FaultException($"nie znaleziono dokumentu Id '{documentId}'");
@@ -333,11 +333,11 @@ namespace QuataRel.Services
                         System.IO.File.Delete(path);
                     }
                     var fileName = System.IO.Path.GetFileName(path);
-                    var prefix1 = "Kopia " + fileName;
-                    var path1 = path.Replace(fileName, prefix1);
-                    if (System.IO.File.Exists(path1))
+                    var copyFileName = "Kopia " + fileName;
+                    var copyPath = path.Replace(fileName, copyFileName);
+                    if (System.IO.File.Exists(copyPath))
                     {
-                        System.IO.File.Delete(path1);
+                        System.IO.File.Delete(copyPath);
                     }
                 }
                 catch (Exception exWyloguj)
@@ -364,7 +364,7 @@ namespace QuataRel.Services
                     FSId = atom.GetFSIdByRO2(documentId);
                 if (!FSId.HasValue)
                 {
-                    if (atom.TraNagDocumentExists(documentId, 302))
+                    if (atom.TraNagDocumentExists(documentId, (int)EvraTo_AtomStore.Custom_Objects.ADocumentTypes.Faktura_sprzedaży))
                     {
                         FSId = documentId;
                     }
@@ -374,7 +374,7 @@ namespace QuataRel.Services
                             FSId = atom.GetPAIdByRO(documentId);
                         if (!FSId.HasValue)
                         {
-                            if (atom.TraNagDocumentExists(documentId, 305))
+                            if (atom.TraNagDocumentExists(documentId, (int)EvraTo_AtomStore.Custom_Objects.ADocumentTypes.Paragon))
                             {
                                 FSId = documentId;
                             }
@@ -471,11 +471,11 @@ namespace QuataRel.Services
                             System.IO.File.Delete(path);
                         }
                         var fileName = System.IO.Path.GetFileName(path);
-                        var prefix1 = "Kopia " + fileName;
-                        var path1 = path.Replace(fileName, prefix1);
-                        if (System.IO.File.Exists(path1))
+                        var copyFileName = "Kopia " + fileName;
+                        var copyPath = path.Replace(fileName, copyFileName);
+                        if (System.IO.File.Exists(copyPath))
                         {
-                            System.IO.File.Delete(path1);
+                            System.IO.File.Delete(copyPath);
                         }
                     }
                 }

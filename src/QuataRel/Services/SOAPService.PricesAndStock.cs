@@ -287,7 +287,7 @@ namespace QuataRel.Services
             }
         }
 
-        private List<string> GetWarehouseCodeListByString2(string warehouseCodes)
+        private List<string> GetWarehouseCodeListByString(string warehouseCodes)
         {
             List<string> validWarehouseCodeList = null;
             if (!String.IsNullOrWhiteSpace(warehouseCodes))
@@ -301,20 +301,6 @@ namespace QuataRel.Services
             return validWarehouseCodeList;
         }
 
-
-        private List<string> GetWarehouseCodeListByString(string warehouseCodes)
-        {
-            List<string> validWarehouseCodeList = null;
-            if (!String.IsNullOrWhiteSpace(SettingsMain.Default.WarehouseCodeList))
-            {
-                validWarehouseCodeList = SettingsMain.Default.WarehouseCodeList.Split(';').Where(a => !String.IsNullOrWhiteSpace(a)).ToList();
-            }
-            if (validWarehouseCodeList == null || validWarehouseCodeList.Count == 0)
-            {
-                return null;
-            }
-            return validWarehouseCodeList;
-        }
 
         public int GetArticleQuantityOnWarehousePackageCount(string user, string password, string warehouseCodes, bool quantityFromLastTwoDays = false)
         {
@@ -333,7 +319,7 @@ namespace QuataRel.Services
                     throw new Exception("Timeout");
                 if (articleQuantityPackageGenerator == null || !articleQuantityPackageGenerator.IsAlive)
                 {
-                    var warehouseCodeList = GetWarehouseCodeListByString2(warehouseCodes);
+                    var warehouseCodeList = GetWarehouseCodeListByString(warehouseCodes);
                     result = atom.generateArticleQuantityListXMLCount(SettingsMain.Default.ArticlePackageTempFolder + @"\articleQuantityOnWarehousePackage.xml",
                     SettingsMain.Default.articleGroupName, SettingsMain.Default.articleSubGroup,
                     SettingsMain.Default.ArticlesQuantityXmlMaxItemsCount,
@@ -397,9 +383,8 @@ namespace QuataRel.Services
                     throw new Exception("Timeout");
                 if (articleQuantityPackageGenerator == null || !articleQuantityPackageGenerator.IsAlive)
                 {
-                    var warehouseCodeList = GetWarehouseCodeListByString2(warehouseCodes);
-                    var tempDate = lastSyncDate;
-                    int startDays = atom.DaysFromMilenium(tempDate);
+                    var warehouseCodeList = GetWarehouseCodeListByString(warehouseCodes);
+                    int startDays = atom.DaysFromMilenium(lastSyncDate);
                     int endDays = atom.DaysFromMilenium(atom.GetDateTimeSql());
                     int daysDiff = endDays - startDays + 1;
 
@@ -468,8 +453,7 @@ namespace QuataRel.Services
                 if (articleQuantityPackageGenerator == null || !articleQuantityPackageGenerator.IsAlive)
                 {
                     var warehouseCodeList = GetWarehouseCodeListByString(SettingsMain.Default.WarehouseCodeList);
-                    var tempDate = lastSyncDate;
-                    int startDays = atom.DaysFromMilenium(tempDate);
+                    int startDays = atom.DaysFromMilenium(lastSyncDate);
                     int endDays = atom.DaysFromMilenium(atom.GetDateTimeSql());
                     int daysDiff = endDays - startDays + 1;
 

@@ -89,9 +89,9 @@ namespace QuataRel.Services
                     string _errMsgXMLfileName = Path.GetFileNameWithoutExtension(identifier) + "_errMsg.xml";
                     if (File.Exists(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName))
                     {
-                        XmlDocument ss = new XmlDocument();
-                        ss.Load(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName);
-                        return EvraTo_AtomStoreService.getRespose(false, ss.InnerXml, -7, documentId);
+                        XmlDocument errMsgXml = new XmlDocument();
+                        errMsgXml.Load(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName);
+                        return EvraTo_AtomStoreService.getRespose(false, errMsgXml.InnerXml, -7, documentId);
                     }
                     else if (FileExistsInFolder(SettingsMain.Default.RecivedBadFolder, identifier))
                     {
@@ -129,7 +129,7 @@ namespace QuataRel.Services
             int documentId = 0;
 
             string errMsg;
-            int rc = atom.getTraNagStatusByFileName(identifier, 306, out status, out documentId, out errMsg);
+            int rc = atom.getTraNagStatusByFileName(identifier, (int)ADocumentTypes.WZ_zewnętrzne, out status, out documentId, out errMsg);
             if (rc == 1)//status OK
             {
                 switch (status)
@@ -185,9 +185,9 @@ namespace QuataRel.Services
                     string _errMsgXMLfileName = Path.GetFileNameWithoutExtension(identifier) + "_errMsg.xml";
                     if (File.Exists(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName))
                     {
-                        XmlDocument ss = new XmlDocument();
-                        ss.Load(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName);
-                        return EvraTo_AtomStoreService.getRespose(false, ss.InnerXml, -7, documentId);
+                        XmlDocument errMsgXml = new XmlDocument();
+                        errMsgXml.Load(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName);
+                        return EvraTo_AtomStoreService.getRespose(false, errMsgXml.InnerXml, -7, documentId);
                     }
                     else if (FileExistsInFolder(SettingsMain.Default.RecivedBadFolder, identifier))
                     {
@@ -282,9 +282,9 @@ namespace QuataRel.Services
                     string _errMsgXMLfileName = Path.GetFileNameWithoutExtension(xmlFileName) + "_errMsg.xml";
                     if (File.Exists(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName))
                     {
-                        XmlDocument ss = new XmlDocument();
-                        ss.Load(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName);
-                        return ss.InnerXml;
+                        XmlDocument errMsgXml = new XmlDocument();
+                        errMsgXml.Load(SettingsMain.Default.RecivedBadFolder + "\\" + _errMsgXMLfileName);
+                        return errMsgXml.InnerXml;
                     }
                     else if (FileExistsInFolder(SettingsMain.Default.RecivedBadFolder, xmlFileName))
                     {
@@ -324,8 +324,8 @@ namespace QuataRel.Services
             do
             {
                 replay = false;
-                FuturitiOptimaConnectService _I = null;
-                Mutex OptimaLoginorMutex = null;
+                FuturitiOptimaConnectService optimaConnectService = null;
+                Mutex loginMutex = null;
                 try
                 {
                     bool createdNew;
@@ -339,15 +339,15 @@ namespace QuataRel.Services
                         AccessControlType.Allow);
                     mSec.AddAccessRule(rule);
                     // Now create the mutex.  
-                    OptimaLoginorMutex = new Mutex(false, OptimaLoginMutex, out createdNew, mSec);
+                    loginMutex = new Mutex(false, OptimaLoginMutex, out createdNew, mSec);
                     try
                     {
-                        OptimaLoginorMutex.WaitOne();
+                        loginMutex.WaitOne();
 
                     }
                     catch (AbandonedMutexException) { }
-                    _I = new FuturitiOptimaConnectService();
-                    OptimaLogin(_I);
+                    optimaConnectService = new FuturitiOptimaConnectService();
+                    OptimaLogin(optimaConnectService);
 
                     if (!atom.invoiceExists(documentId))
                     {
@@ -357,10 +357,10 @@ namespace QuataRel.Services
 
                     string invoiceXmlPath = SettingsMain.Default.invoiceXmlPath;
 
-                    DataTable ELements = atom.getDocumentElementsbyId(documentId);
+                    DataTable elements = atom.getDocumentElementsbyId(documentId);
                     Dictionary<int, string> _Towary = new Dictionary<int, string>();
                     int i = 1;
-                    foreach (DataRow dr in ELements.Rows)
+                    foreach (DataRow dr in elements.Rows)
                     {
                         _Towary.Add(dr.Field<int>("TrE_TrEID"), i.ToString());
                         i++;
@@ -375,7 +375,7 @@ namespace QuataRel.Services
                             _mappedUnits.Add(unitsMapping[0].Trim(), unitsMapping[1].Trim());
                         }
                     }
-                    ret = _I.GenerateXMLFromXMLAndSalesInvoiceMain(
+                    ret = optimaConnectService.GenerateXMLFromXMLAndSalesInvoiceMain(
                         IdSerii: documentId,
                         xmlFileName: "",
                         xmlBasePath: "",
@@ -410,14 +410,14 @@ namespace QuataRel.Services
                 {
                     try
                     {
-                        if (_I != null) _I.Logout();
+                        if (optimaConnectService != null) optimaConnectService.Logout();
                     }
                     catch (Exception ex)
                     {
                         sayException(user, "GetSalesInvoiceXml", string.Format("błąd wylogowania sesji Optimy: {0}", ex.Message));
 
                     }
-                    if (OptimaLoginorMutex != null) { OptimaLoginorMutex.ReleaseMutex(); OptimaLoginorMutex.Dispose(); }
+                    if (loginMutex != null) { loginMutex.ReleaseMutex(); loginMutex.Dispose(); }
                 }
 
                 if (proba == 100)
@@ -484,7 +484,7 @@ namespace QuataRel.Services
                     int status;
                     string errMsg;
                     int resultDocumentId = 0;
-                    if (atom.getTraNagStatusByFileName(identifier, documentType == null ? null : (int?)documentType, out status, out resultDocumentId, out errMsg) == 1)
+                    if (atom.getTraNagStatusByFileName(identifier, (int?)documentType, out status, out resultDocumentId, out errMsg) == 1)
                     {
                         documentId = resultDocumentId;
                     }
@@ -543,7 +543,7 @@ namespace QuataRel.Services
                     string errMsg;
                     int resultDocumentId = 0;
 
-                    if (atom.getTraNagStatusByFileName(identifier, 306, out status, out resultDocumentId, out errMsg) == 1)
+                    if (atom.getTraNagStatusByFileName(identifier, (int)ADocumentTypes.WZ_zewnętrzne, out status, out resultDocumentId, out errMsg) == 1)
                     {
                         documentId = resultDocumentId;
                     }
@@ -609,7 +609,7 @@ namespace QuataRel.Services
                 {
                     int status;
                     string errMsg;
-                    atom.getTraNagStatusByFileName(identifier, documentType == null ? null : (int?)documentType, out status, out resultDocumentId, out errMsg);
+                    atom.getTraNagStatusByFileName(identifier, (int?)documentType, out status, out resultDocumentId, out errMsg);
 
                     if (resultDocumentId > 0)
                     {
