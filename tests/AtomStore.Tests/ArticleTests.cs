@@ -38,7 +38,7 @@ namespace AtomStore.Tests
             XDocument.Parse(packageXml).Root.Elements(element).Select(a => a.Element("Code").Value).ToArray();
 
         [Fact]
-        public void J16_ArticlePackages()
+        public void ArticlePackages()
         {
             int group = Sql("INSERT INTO TwrGrupy (TwG_Kod, TwG_Nazwa) VALUES ('NAPOJE', 'Napoje')");
             foreach (var code in new[] { "A1", "A2", "A3" })
@@ -63,7 +63,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J17_StockPackages()
+        public void StockPackages()
         {
             int s1 = Article("S1"), s2 = Article("S2");
             Article("S3");
@@ -92,7 +92,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J18_PriceListPackages()
+        public void PriceListPackages()
         {
             int p1 = Article("P1"), p2 = Article("P2", changedLongAgo: true), p3 = Article("P3", changedLongAgo: true);
             Sql(@"INSERT INTO TwrCeny (TwC_TwrID, TwC_TwCNumer, TwC_Wartosc, TwC_TS_Mod) VALUES (@p0, 1, 10.50, NOW()), (@p0, 2, 9, NOW()), (@p0, 3, 1, NOW()),
@@ -109,7 +109,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J19_Promotions()
+        public void Promotions()
         {
             int group = Sql("INSERT INTO TwrGrupy (TwG_Kod) VALUES ('OWOCE')");
             Article("JABLKO", group);
@@ -138,7 +138,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J20_ArticleRelationships()
+        public void ArticleRelationships()
         {
             int cup = Article("KUBEK"), saucer = Article("SPODEK"), spoon = Article("LYZKA");
             Article("O'NEIL");
@@ -153,7 +153,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J21_GroupsAndTheirVersion()
+        public void GroupsAndTheirVersion()
         {
             int root = Sql("INSERT INTO TwrGrupy (TwG_Kod, TwG_Nazwa) VALUES ('GLOWNA', 'Główna')");
             Sql("INSERT INTO TwrGrupy (TwG_GrOID, TwG_Kod, TwG_Nazwa) VALUES (@p0, 'PODGRUPA', 'Podgrupa')", root);

@@ -17,7 +17,7 @@ namespace AtomStore.Tests
         public ConfigurationTests(ServiceFixture service) { this.service = service; }
 
         [Fact]
-        public void J3_SetConfigurationIsReadBackAndKeptInTheFile()
+        public void SetConfigurationIsReadBackAndKeptInTheFile()
         {
             string original = File.ReadAllText(Settings.configFileName);
             try
@@ -40,7 +40,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J3_ConfigurationErrors()
+        public void ConfigurationErrors()
         {
             Assert.Equal(-3, service.Client.SetConfigurationJSON(User, Password, ""));
             var broken = Assert.ThrowsAny<FaultException>(() => service.Client.SetConfigurationJSON(User, Password, "{\"GetSalesInvoicePDFTimeOut\": "));
@@ -50,7 +50,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J4_VersionAndServerTime()
+        public void VersionAndServerTime()
         {
             Assert.Equal(FileVersionInfo.GetVersionInfo(typeof(QuataRel.Program).Assembly.Location).FileVersion, service.Client.GetVersion(User, Password));
             Assert.InRange(service.Client.GetServerTimestamp(User, Password).Value, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
@@ -58,7 +58,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J33_UpdateWebserviceRefusesThisMachine()
+        public void UpdateWebserviceRefusesThisMachine()
         {
             var response = service.Client.UpdateWebservice(User, Password, new byte[] { 1 }, false);
             Assert.False(response.OK);

@@ -31,7 +31,7 @@ namespace AtomStore.Tests
         static IEnumerable<string> Codes(string xml) => XDocument.Parse(xml).Root.Elements("Customer").Select(c => c.Element("CustomerCode").Value);
 
         [Fact]
-        public void J22_CustomerIsFoundByIdCodeVatNumberOrEmail()
+        public void CustomerIsFoundByIdCodeVatNumberOrEmail()
         {
             int k1 = Customer("K1", nip: "PL 123-456-78-90", email: "k1@sklep.pl"), k2 = Customer("K2", email: "k2@sklep.pl");
             int branch = Sql("INSERT INTO DefAtrybuty (DeA_Kod) VALUES ('BRANZA')");
@@ -56,7 +56,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J23_CustomerListsAndPackages()
+        public void CustomerListsAndPackages()
         {
             Customer("H1", "HURT");
             Customer("D1", "DETAL");
@@ -78,7 +78,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J24_HistoryBalanceAndSettlements()
+        public void HistoryBalanceAndSettlements()
         {
             int customer = Customer("DLUZNIK");
             Sql("UPDATE Kontrahenci SET Knt_LimitFlag = 1, Knt_LimitKredytu = 1000 WHERE Knt_KntId = @p0", customer);

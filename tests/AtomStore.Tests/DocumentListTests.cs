@@ -29,7 +29,7 @@ namespace AtomStore.Tests
         static string[] Ids(string xml) => XDocument.Parse(xml).Root.Elements("Document").Select(d => d.Element("DocumentId").Value).ToArray();
 
         [Fact]
-        public void J25_DocumentListsByKind()
+        public void DocumentListsByKind()
         {
             int customer = Sql("INSERT INTO Kontrahenci (Knt_Kod) VALUES ('LISTA')");
             int ro1 = Dated(308, customer, "2026-01-01", 10), ro2 = Dated(308, customer, "2026-02-01", 30), ro3 = Dated(308, customer, "2026-03-01", 20);
@@ -59,7 +59,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J26_SalesOrdersAsObjects()
+        public void SalesOrdersAsObjects()
         {
             int customer = Sql("INSERT INTO Kontrahenci (Knt_Kod, Knt_Nazwa1) VALUES ('NABYWCA', 'Nabywca sp. z o.o.')"), recipient = Sql("INSERT INTO Kontrahenci (Knt_Kod) VALUES ('ODBIORCA')");
             int fromShop = Document(308, file: "zam_sklep.xml", customerId: customer), fromOptima = Document(308, customerId: customer);
@@ -79,7 +79,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J27_CorrectionsSinceADate()
+        public void CorrectionsSinceADate()
         {
             string guid = Guid.NewGuid().ToString();
             int invoice = Document(302, guid: guid), correction = Document(302), oldCorrection = Document(302);
@@ -92,7 +92,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J28_ProFormaInvoicesAndTheirAttachments()
+        public void ProFormaInvoicesAndTheirAttachments()
         {
             int customer = Sql("INSERT INTO Kontrahenci (Knt_Kod) VALUES ('PROFORMA')");
             int inBuffer = Dated(320, customer, "2026-05-10"), confirmed = Dated(320, customer, "2026-05-20");
@@ -120,7 +120,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J29_StoredFiles()
+        public void StoredFiles()
         {
             int file = Sql("INSERT INTO DaneBinarne (DAB_Nazwa, DAB_Wartosc) VALUES ('umowa.pdf', @p0)", new byte[] { 37, 80, 68, 70 });
 

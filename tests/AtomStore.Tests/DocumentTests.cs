@@ -22,7 +22,7 @@ namespace AtomStore.Tests
         static void Relate(int from, int to) => Sql("INSERT INTO TraNagRelacje (TrR_TrNId, TrR_RelTrNId) VALUES (@p0, @p1)", from, to);
 
         [Fact]
-        public void J10_StatusComesFromTheDatabaseThenFromTheFolders()
+        public void StatusComesFromTheDatabaseThenFromTheFolders()
         {
             string order = Unique("zam_"), invoice = Unique("fs_"), receipt = Unique("pa_"), release = Unique("wz_");
             int orderId = Document(308, bufor: 1, file: order);
@@ -63,7 +63,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J11_HeadersAttributesAndWaybillsReadTheRows()
+        public void HeadersAttributesAndWaybillsReadTheRows()
         {
             string invoiceFile = Unique("fs_"), releaseFile = Unique("wz_"), guid = Guid.NewGuid().ToString();
             int customer = Sql("INSERT INTO Kontrahenci (Knt_Kod) VALUES ('NAGLOWEK')");
@@ -93,7 +93,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J12_AttributesAndWaybillsAreWritten()
+        public void AttributesAndWaybillsAreWritten()
         {
             Sql("INSERT INTO DefAtrybuty (DeA_Kod, DeA_Nazwa) VALUES ('KURIER', 'Kurier'), ('LIST', 'List przewozowy')");
             int order = Document(308), release = Document(306);

@@ -37,7 +37,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J5_QueuedMessagesAreLoadedByTheWorker()
+        public void QueuedMessagesAreLoadedByTheWorker()
         {
             var operations = new (string prefix, Func<byte[], string> call)[]
             {
@@ -64,7 +64,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J6_SaveArticleWaitsForTheWorker()
+        public void SaveArticleWaitsForTheWorker()
         {
             var saved = Return(client.SaveArticle(User, Password, Xml("<Article><Code>T-1</Code></Article>")));
             Assert.Equal("OK", saved.Element("result").Value);
@@ -74,7 +74,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J6_CashDocumentAndPaymentGetTheWorkersNumbers()
+        public void CashDocumentAndPaymentGetTheWorkersNumbers()
         {
             var kb = Return(client.AddDocumentKB(User, Password, Xml("<Documents><Amount>12.50</Amount></Documents>")));
             Assert.Equal("OK", kb.Element("result").Value);
@@ -93,7 +93,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J7_DocumentsAreQueuedAsJson()
+        public void DocumentsAreQueuedAsJson()
         {
             var document = new ADocument { DocumentNumber = "ZAM/1", WarehouseCode = "MAG", Customer = new ACustomer { CustomerCode = "K1" },
                 DocumentItems = new[] { new ADocumentItem { ArticleCode = "T1", Quantity = 2 } }.ToList() };
@@ -114,7 +114,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J8_GeneratedDocumentsReturnTheWorkersResultId()
+        public void GeneratedDocumentsReturnTheWorkersResultId()
         {
             Assert.Equal(501, client.GenerateFA_PAFromRO(User, Password, 501, true, true, false));
             Assert.Equal(502, client.GenerateFAFromWZ(User, Password, 502));
@@ -130,7 +130,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J9_PhotosAreSavedAndQueuedForAnExistingProForma()
+        public void PhotosAreSavedAndQueuedForAnExistingProForma()
         {
             int customer = Sql("INSERT INTO Kontrahenci (Knt_Kod) VALUES ('FOTO')");
             int proForma = Document(320, customerId: customer);

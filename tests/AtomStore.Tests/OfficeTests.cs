@@ -15,7 +15,7 @@ namespace AtomStore.Tests
         public OfficeTests(ServiceFixture service) { client = service.Client; }
 
         [Fact]
-        public void J30_EmployeesWithTheirPosition()
+        public void EmployeesWithTheirPosition()
         {
             Sql("DELETE FROM PracEtaty");
             Assert.Null(client.GetEmployeesList(User, Password, true));
@@ -29,7 +29,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J31_WarehouseIsAddedByTheConfiguredOperatorOnThisWorkstation()
+        public void WarehouseIsAddedByTheConfiguredOperatorOnThisWorkstation()
         {
             string config = SettingsMain.Default.SQLDatabaseConfiguration;
             SqlOn(config, "DELETE FROM Operatorzy");
@@ -45,7 +45,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J32_TasksAndPrintRecordsAreStored()
+        public void TasksAndPrintRecordsAreStored()
         {
             int invoice = Document(302);
             int task = client.AddTask(User, Password, new Task { Title = "Zadzwoń do klienta", DocumentId = invoice, DueDate = new DateTime(2027, 1, 15) });

@@ -40,7 +40,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J13_PdfsComeFromTheWorker()
+        public void PdfsComeFromTheWorker()
         {
             string invoiceFile = "fs_" + Guid.NewGuid().ToString("N") + ".xml", releaseFile = "wz_" + Guid.NewGuid().ToString("N") + ".xml";
             int order = Document(308), release = Document(306, file: releaseFile), invoice = Document(302, file: invoiceFile), receipt = Document(305);
@@ -59,7 +59,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J14_PdfsArePrintedOnTheCupsQueue()
+        public void PdfsArePrintedOnTheCupsQueue()
         {
             byte[] pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n2 0 obj\n<< /Type /Pages /Kids [] /Count 0 >>\nendobj\ntrailer\n<< /Root 1 0 R >>\n%%EOF\n");
             DateTime since = DateTime.Now.AddSeconds(-1);
@@ -75,7 +75,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J15_SalesInvoiceXmlIsMadeByTheOptimaSession()
+        public void SalesInvoiceXmlIsMadeByTheOptimaSession()
         {
             int invoice = Document(302);
             Sql(@"INSERT INTO TraElem (TrE_TrNId, TrE_Lp, TrE_TwrKod, TrE_IloscJM, TrE_Jm) VALUES (@p0, 2, 'MAKA', 2.5, 'kg'), (@p0, 1, 'KUBEK', 3, 'szt')", invoice);

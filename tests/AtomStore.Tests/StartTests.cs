@@ -33,7 +33,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J1_StartServesWsdl_AndMissingConfigFileEndsTheStart()
+        public void StartServesWsdl_AndMissingConfigFileEndsTheStart()
         {
             var service = ServiceFixture.StartProgram();
             try
@@ -52,7 +52,7 @@ namespace AtomStore.Tests
         }
 
         [Fact]
-        public void J2_StartCleansLoaderFilesOlderThan30Days()
+        public void StartCleansLoaderFilesOlderThan30Days()
         {
             string folder = SettingsMain.Default.RecivedBadFolder;
             string Make(string name, int daysOld)
